@@ -23,7 +23,7 @@ namespace Battery_Insider
 
 
         //Enumerators
-        public enum e_operationStatus { NotSet = 0, PortClosed, Success, Timeout, IOException, OtherReadException, BadCRC, BadResponse, TimeoutsCountReached, NotImplemented }; //Used in ALL read functions
+        public enum e_operationStatus { NotSet = 0, PortClosed, Success, Timeout, IOException, OtherReadException, BadCRC, BadResponse, TimeoutsCountReached, NotImplemented, NoBuffer, OperationAborted }; //Used in ALL read functions
         public enum e_intefaceStates { NotInitialised = 0, Searching, Opened, Operating, InBootloader, Closed };
         public enum e_interfaceType { SerialPort = 0, BluetoothSocket = 1, BluetoothLowPower = 2, EthernetSocket = 3 };
         public enum e_portCloseReason { Unknown = 0, TimeoutCountsReached = 1, IOException = 2, ProgramClose = 3, NoResponseWhileSearching = 4 };

@@ -152,8 +152,8 @@ namespace Battery_Insider
             dataString = "\r\nBattery Insider Version,"+ scadaVersion + "\r\n" +
                             "Firmware Version,"+ firmVersion+ "\r\n" +
                             "Hardware Version," + hwVersion + "\r\n" +
-                            "Hardware Type," + lbmsType[IDTab.bmsType] + "\r\n" +
-                            "Current Sensor Type," + lcurrSensType[IDTab.currentSensor] + "\r\n" +
+                            "Hardware Type," + lbmsType[(int)IDTab.bmsType] + "\r\n" +
+                            "Current Sensor Type," + lcurrSensType[(int)IDTab.currentSensor] + "\r\n" +
 
                             "\r\nSettings Before Logging Started:\r\n" +
                             "Fully Charged Voltage," + (settings.fullyChVolt / 1000f).ToString("0.00", customCulture) + ",V\r\n" +

@@ -4,9 +4,6 @@ using System.IO.Ports;
 using System.Management;
 using System.Windows;
 using System.Windows.Controls;
-using DynamicMenu;
-using Battery_Insider.Settings;
-using MenuItemClass;
 
 namespace Battery_Insider
 {

@@ -1,5 +1,3 @@
-using Battery_Insider.Dialogs;
-using Battery_Insider.HiCCommand;
 using System;
 using System.IO.Ports;
 using System.Management;
@@ -9,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using static Battery_Insider.Definitions;
 
 namespace Battery_Insider
 {

@@ -16,7 +16,6 @@ using Microsoft.Win32;
 
 using WindowsForm = System.Windows.Forms;
 using ChartForm = System.Windows.Forms.DataVisualization.Charting;
-using Battery_Insider.FilesOperations;
 
 namespace Battery_Insider
 {

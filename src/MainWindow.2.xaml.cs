@@ -12,12 +12,7 @@ using System.Windows.Input;
 using System.Linq;
 using System.Globalization;
 using Battery_Insider.Properties;
-using Helpers.Math;
 using CommonZALVATIAStuff;
-using SettingsWindow;
-using LiveDataWindow;
-using Modbus.Driver;
-using Bootloader;
 using Point = System.Windows.Point;
 using System.Diagnostics.Eventing.Reader;
 

@@ -1,4 +1,3 @@
-using SuperWireHidSpace;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -127,7 +126,7 @@ namespace Battery_Insider
                                 if (((ComboBox)data).Items.Contains(item2))
                                 {
                                     ((ComboBox)data).SelectedItem = item2;
-                                    UpdateCombobox(EPSclasses.comboBoxState_e.ValueSetByFileLoad, ((ComboBox)data));
+                                    UpdateCombobox(comboBoxState_e.ValueSetByFileLoad, ((ComboBox)data));
                                 }
                             }
                             if (configLoadFromFile)
@@ -249,7 +248,7 @@ namespace Battery_Insider
             {
                 Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog()
                 {
-                    FileName = "BMS_Configuration" + bmsTypes[IDTab.bmsType] + lblHardwareVersion.Text.ToString().Replace('.', '_'),
+                    FileName = "BMS_Configuration" + bmsTypes[(int)IDTab.bmsType] + lblHardwareVersion.Text.ToString().Replace('.', '_'),
                     DefaultExt = ".ecf",
                     Filter = "Configuration Files|*.ecf"
                 };
@@ -420,10 +419,10 @@ namespace Battery_Insider
             ushort cellCnt = 0;
             float num = 0f;
             cellBuffer = new float[16];
-            lblFirmwareVersion.Text = MainWindow.labelFirmwareVersion;
-            lblHardwareVersion.Text = MainWindow.labelHardwareVersion;
-            lblProductNumber.Text = MainWindow.labelHardwareSerial;
-            if (!lblFirmwareVersion.Text.Equals("-- --") && MainWindow.oldFirmwareFlag)
+            lblFirmwareVersion.Text = labelFirmwareVersion;
+            lblHardwareVersion.Text = labelHardwareVersion;
+            lblProductNumber.Text = labelHardwareSerial;
+            if (!lblFirmwareVersion.Text.Equals("-- --") && oldFirmwareFlag)
             {
                 this.grpBoxFwVersionNote.Visibility = Visibility.Visible;
             }
@@ -642,7 +641,7 @@ namespace Battery_Insider
             lblHardwareVersion.Text = "-- --";
             lblProductNumber.Text = "-- -- -- --";
 
-            if (!lblFirmwareVersion.Text.Equals("-- --") && MainWindow.oldFirmwareFlag)
+            if (!lblFirmwareVersion.Text.Equals("-- --") && oldFirmwareFlag)
             {
                 this.grpBoxFwVersionNote.Visibility = Visibility.Visible;
             }

@@ -19,7 +19,6 @@ using System.Globalization;
 using System.Drawing;
 using CommonZALVATIAStuff;
 using System.Windows.Media.Effects;
-using CANPcanBasic;
 
 namespace Battery_Insider
 {
@@ -39,13 +38,12 @@ namespace Battery_Insider
                 // Device-origin states read the raw per-kilometer value from the settings. States
                 // that come from unit or value edits use the kilometer value the tool last
                 // converted. Any other state leaves pulsesPerKm at 0.
-                if ((txtBoxState == comboBoxState_e.Default) ||
+                if ((txtBoxState == comboBoxState_e.ValueNotSet) ||
                     (txtBoxState == comboBoxState_e.ValueSetByBMS))
                 {
                     pulsesPerKm = settings.pulsePerUnit;
                 }
-                else if ((txtBoxState == comboBoxState_e.ValueSetByUnitChanging) ||
-                            (txtBoxState == comboBoxState_e.ValueSetByValueChanging))
+                else if (txtBoxState == comboBoxState_e.ValueSetByUser)
                 {
                     pulsesPerKm = convertedPulsesPerKilometer;
                 }
@@ -383,7 +381,7 @@ namespace Battery_Insider
             {
                 selectedComboBoxText = GetComboBoxSelectedItemName(ref box);
 
-                if ((settingsFields[box.Name].registerComboBoxState == comboBoxState_e.Default) ||
+                if ((settingsFields[box.Name].registerComboBoxState == comboBoxState_e.ValueNotSet) ||
                     (settingsFields[box.Name].registerComboBoxState == comboBoxState_e.ValueSetByBMS))
                 {
                     KeyValuePair<string, ZalvatiaComboBoxItem> boxItem = settingsFields[box.Name].comboBoxItems.GetItem(value);

@@ -1,4 +1,3 @@
-using Battery_Insider.LowLevelInterfaces;
 using CommonZALVATIAStuff;
 using System;
 using System.Collections.Generic;

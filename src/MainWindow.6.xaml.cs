@@ -653,7 +653,7 @@ namespace Battery_Insider
                                                     // The active-tab fill accepts SettingsViewUpdated or
                                                     // SettingsNotRead. The inactive-tab fill below
                                                     // accepts SettingsChecked or SettingsNotRead.
-                                                    if (!settingsFetchFromBmsStoped && settingsWindow.knownMinMax && (settingsState == MainWindow.settingsState_e.SettingsViewUpdated || settingsState == MainWindow.settingsState_e.SettingsNotRead))
+                                                    if (!settingsFetchFromBmsStoped && settingsWindow.knownMinMax && (settingsState == MainWindow.settingsState_e.SettingsViewUpdated || settingsState == MainWindow.settingsState_e.SettingsBufferEmpty))
                                                     {
                                                         restartStopSettings = false;
                                                         // SettingsInBuffer marks the fill in progress.
@@ -852,7 +852,7 @@ namespace Battery_Insider
                                                     case 3:
                                                         {
 
-                                                            if (!settingsFetchFromBmsStoped && settingsWindow.knownMinMax && (settingsState == MainWindow.settingsState_e.SettingsChecked || settingsState == MainWindow.settingsState_e.SettingsNotRead))
+                                                            if (!settingsFetchFromBmsStoped && settingsWindow.knownMinMax && (settingsState == MainWindow.settingsState_e.SettingsChecked || settingsState == MainWindow.settingsState_e.SettingsBufferEmpty))
                                                             {
                                                                 restartStopSettings = false;
                                                                 settingsState = MainWindow.settingsState_e.SettingsInBuffer;

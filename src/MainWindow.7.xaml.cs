@@ -13,15 +13,9 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using CommonZALVATIAStuff;
-using Battery_Insider.Devices.Quattro;
 using MessageBox = System.Windows.MessageBox;
-using NumberBox;
 using TextBox = System.Windows.Controls.TextBox;
 using Timer = System.Timers.Timer;
-using Battery_Insider.Protocols.ApplSep.Base;
-using Battery_Insider.Protocols.ApplSep.FrameFormat;
-using Battery_Insider.Protocols.ApplSep;
-using SOC_Bar_Software_Update;
 
 namespace Battery_Insider
 {

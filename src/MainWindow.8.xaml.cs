@@ -637,7 +637,7 @@ namespace Battery_Insider {
             CommonZALVATIAStuff.ioDirection dir) {
             // The hardware type is read from IDTab rather than passed in, so the result depends on
             // when identification has run.
-            if (this.IDTab.bmsType != CommonZALVATIAStuff.bmsPowerType.unknown) {
+            if (IDTab.bmsType != CommonZALVATIAStuff.bmsPowerType.Unknown) {
                 switch (IO) {
                     case CommonZALVATIAStuff.bmsIO.AIHO1:
                     case CommonZALVATIAStuff.bmsIO.AIHO2:
@@ -645,7 +645,7 @@ namespace Battery_Insider {
                     // On LowPower these four lines work only as inputs; on any other known type
                     // they work in both directions.
                     case CommonZALVATIAStuff.bmsIO.DIDO2: {
-                        if (this.IDTab.bmsType == 
+                        if (IDTab.bmsType == 
                             CommonZALVATIAStuff.bmsPowerType.LowPower && 
                             dir == CommonZALVATIAStuff.ioDirection.Output) {
                             return false;
@@ -658,7 +658,7 @@ namespace Battery_Insider {
                     // CheckLowPowerSettings, which leaves AIDO enabled for the wake-up and
                     // charger-detection inputs.
                     case CommonZALVATIAStuff.bmsIO.AIDO2: {
-                        if (this.IDTab.bmsType ==
+                        if (IDTab.bmsType ==
                             CommonZALVATIAStuff.bmsPowerType.LowPower) {
                             return false;
                         } else {

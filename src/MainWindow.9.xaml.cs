@@ -6,16 +6,12 @@ using Microsoft.Win32;
 using System.Management;
 using System.IO.Ports;
 using System.Windows.Threading;
-using Syncfusion.XlsIO;
-using Syncfusion.Drawing;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Xml.Serialization;
-using static Battery_Insider.CommonZALVATIAStuff;
+using CommonZALVATIAStuff;
 using System.Security.AccessControl;
 using System.Windows.Media.Animation;
-using System.Windows.Controls.DataVisualization.Charting;
-using Microsoft.Win32.TaskScheduler;
 using System.Collections.Concurrent;
 
 namespace Battery_Insider

@@ -15,8 +15,7 @@ using Battery_Insider;
 
 namespace Battery_Insider
 {
-    using static Battery_Insider.Shared;
-    using static Battery_Insider.CommonZALVATIAStuff;
+    using CommonZALVATIAStuff;
     using System.Windows.Automation;
 
     public partial class MainWindow : Window

@@ -18,7 +18,7 @@ using Battery_Insider;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Windows.Media.Animation;
-using Battery_Insider.CellViewComponent;
+using CellViewComponent;
 using MessageBox = System.Windows.MessageBox;
 using Button = System.Windows.Controls.Button;
 using TextBox = System.Windows.Controls.TextBox;
@@ -114,8 +114,6 @@ namespace Battery_Insider
         QuattroDictionary settingsFields;
         TripleDictionary1 zeroSettingsFields;
 
-        private SettingsLogger testLogger;
-
         #endregion
 
         #region New Events screen in Data tab specific constants
@@ -197,7 +195,6 @@ namespace Battery_Insider
         private bool hwTypeUnknownWarned = false;
         private short[] minSettingsValues;
         private short[] maxSettingsValues;
-        public bool wrongSettingsComboSelected = false;
         public bool wrongSettingsTxBoxSelected = false;
         private string lastSelected_SPST_Item;
         private string lastSelected_LST_Item;
@@ -324,7 +321,7 @@ namespace Battery_Insider
 
         #region Cell View variables
 
-        bool[] vaidoError = new bool[] { false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false };
+        bool[] lorratoError = new bool[] { false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false };
 
         #endregion
 

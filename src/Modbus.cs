@@ -7,7 +7,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.IO.Ports;
-using static Battery_Insider.CommonZALVATIAStuff;
 using System.Drawing.Text;
 
 namespace Battery_Insider

@@ -10,6 +10,17 @@ namespace Battery_Insider
     public ObservableDisableableDictionary()
     {
     }
+
+    // Finds the item whose code the unit stores; throws InvalidOperationException where none has it.
+    public KeyValuePair<string, CommonZALVATIAStuff.ZalvatiaComboBoxItem> GetItem(ushort itemCode)
+    {
+      return this.First(pair => pair.Value.itemCode == itemCode);
+    }
+
+    public bool ContainsValue(ushort itemCode)
+    {
+      return this.Any(pair => pair.Value.itemCode == itemCode);
+    }
   }
 }
 

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 
 namespace CommonZALVATIAStuff     /* This module contains all the common constants used by various ZALVATIA projects/tools */
 {
@@ -65,5 +66,41 @@ namespace CommonZALVATIAStuff     /* This module contains all the common constan
         /// </summary>
         public const UInt16 MAX_ALLOWED_SUBSEQUENT_TIMEOUT = 60;    /* max allowed subsequent comTimeOut before communication reset */
         public const UInt16 LINK_LOST_SUBSEQUENT_TIMEOUT = 20;      /* if subsequent comTimeOut reaches this number then link is lost */
+    }
+
+    public static class CommonFunctions
+    {
+        public static void DebugPrint(string text)
+        {
+            System.Diagnostics.Debug.WriteLine(text);
+        }
+    }
+
+    /// <summary>
+    /// One item of a settings drop-down list: the code the unit stores for it, and whether it may
+    /// be chosen now. A change of isEnabled is announced, so the shown item follows it.
+    /// </summary>
+    public class ZalvatiaComboBoxItem : INotifyPropertyChanged
+    {
+        public readonly int itemCode;       /* value the unit keeps in the register for this item */
+        private bool enabled;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public ZalvatiaComboBoxItem(int itemCode, bool isEnabled, bmsIO io)
+        {
+            this.itemCode = itemCode;
+            enabled = isEnabled;
+        }
+
+        public bool isEnabled
+        {
+            get { return enabled; }
+            set
+            {
+                enabled = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(isEnabled)));
+            }
+        }
     }
 }
