@@ -979,7 +979,7 @@ namespace Battery_Insider
             {
                 message = "Unknown Warning";
             }
-            else if (eventCode <= 0x60 && eventCode >= 0x31)
+            else if (eventCode <= 0x8F && eventCode >= 0x61)
             {
                 message = "Unknown Event";
             }

@@ -514,7 +514,7 @@ namespace Battery_Insider
                 convertedPulsesPerKilometer = settingsWindow.GetPulsesPerKilometer(settingsFields.SingleOrDefault(p => p.Key == txtDisplayPulsesPerUnit.Name), ref maxSettingsValues,
                                                                     GetComboBoxSelectedItemName(ref cbDisplayDistanceUnit),
                                                                     uint.Parse(txtDisplayPulsesPerUnit.Text.Replace(",", "."), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture));
-                settingsFields[txtAutoRecovery.Name].registerComboBoxState = comboBoxState_e.ValueSetByUser;
+                settingsFields[txtDisplayPulsesPerUnit.Name].registerComboBoxState = comboBoxState_e.ValueSetByUser;
                 txtDisplayPulsesPerUnit.Background = System.Windows.Media.Brushes.Green;
             }
         }
@@ -558,7 +558,7 @@ namespace Battery_Insider
                     case 2:
                         // Two registers form one 32-bit value, low word first. Example: registers
                         // 0x86A0 and 0x0001 give 100000.
-                        allowedMinValue = minSettingsValues[startReg] | (minSettingsValues[startReg + 1] << 16);
+                        allowedMinValue = (minSettingsValues[startReg] & 0xFFFF) | (minSettingsValues[startReg + 1] << 16);
                         allowedMaxValue = (maxSettingsValues[startReg] & 0xFFFF) | (maxSettingsValues[startReg + 1] << 16);
 
                         if (controlElementName == txtDisplayPulsesPerUnit.Name)

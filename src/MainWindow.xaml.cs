@@ -330,6 +330,145 @@ namespace Battery_Insider
             Brushes.Blue, Brushes.GreenYellow, Brushes.Red, Brushes.Gold, Brushes.Magenta, Brushes.Brown, Brushes.Chocolate, Brushes.Coral, Brushes.DimGray
         };
 
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            string[] ioItems = { "AIDO1", "AIDO2", "DIDO1", "DIDO2", "AIHO1 Active Low", "AIHO1 Active High", "AIHO2 Active Low", "AIHO2 Active High" };
+            string[] ioInputs = { "AIDO1", "AIDO2", "DIDO1", "DIDO2", "AIHO1", "AIHO2" };
+
+            // Settings register map: offset from register 300, register count, display factor,
+            // header in a saved settings file, decimals shown and, for combo boxes, their items.
+            settingsFields = new QuattroDictionary();
+            settingsFields.Add("txtFullCharVolt", 0, 1, 1000, "Fully Charged Cell Voltage (V)", 2);
+            settingsFields.Add("txtFullDischVolt", 1, 1, 1000, "Fully Discharged Cell Voltage (V)", 2);
+            settingsFields.Add("txtFastChargingCur", 2, 1, 1, "Fast Charging Current (A)", 0);
+            settingsFields.Add("txtEarlyBalanThresh", 3, 1, 1000, "Early Balancing Threshold (V)", 2);
+            settingsFields.Add("txtChargeFinCur", 4, 1, 1000, "Charge Finished Current (A)", 2);
+            settingsFields.Add("txtBattCapacity", 6, 1, 100, "Battery Capacity (Ah)", 1);
+            settingsFields.Add("txtNumSeriesCells", 7, 1, 1, "Number of Cells in Series", 0);
+            settingsFields.Add("txtAllowDisbalace", 8, 1, 1, "Allowed Disbalance (mV)", 0);
+            settingsFields.Add("txtDisplayPulsesPerUnit", 12, 2, 1, "Pulses per Distance Unit", 0);
+            settingsFields.Add("cbDisplayDistanceUnit", 14, 1, 1, "Distance Unit", 0, comboBoxState_e.ValueNotSet,
+                AddComboItems(new ObservableDisableableDictionary(), (int)distanceUnit.METERS, "Meters", "Kilometers", "Feet", "Miles", "Yards"));
+            settingsFields.Add("txtOverVoltCutOff", 15, 1, 1000, "Over-Voltage Cutoff (V)", 2);
+            settingsFields.Add("txtUnderVoltCutOff", 16, 1, 1000, "Under-Voltage Cutoff (V)", 2);
+            settingsFields.Add("txtDischOverCurCutOff", 17, 1, 1, "Discharging Over-Current Cutoff (A)", 0);
+            settingsFields.Add("txtCharOverCurCutOff", 18, 1, 1, "Charging Over-Current Cutoff (A)", 0);
+            settingsFields.Add("txtOverHeatCutOff", 19, 1, 1, "Over-Heat Cutoff (C)", 0);
+            settingsFields.Add("txtLowTempCutOff", 20, 1, 1, "Low Temperature Cutoff (C)", 0);
+            settingsFields.Add("cbExtCurrentSensorType", 27, 1, 1, "External Current Sensor Type", 0, comboBoxState_e.ValueNotSet,
+                AddComboItems(new ObservableDisableableDictionary(), 0, "DHAB S/133 (75A/750A)", "ECS-50 (125A)", "ECS-100 (250A)", "ECS-150 (375A)", "ECS-200 (500A)", "ECS-240 (600A)", "ECS-250 (625A)"));
+            settingsFields.Add("txtNewSOC", 28, 1, 1, "State of Charge (%)", 0);
+            settingsFields.Add("chBoxSafetyOptions", 29, 1, 1, "Safety Options", 0);
+            settingsFields.Add("cbChargerTypes", 30, 1, 1, "Charger Type", 0, comboBoxState_e.ValueNotSet,
+                AddComboItems(new ObservableDisableableDictionary(), 0, "Variable", "Generic CC/CV", "CAN"));
+            settingsFields.Add("cbLoadSwitchType", 31, 1, 1, "Load Switch Type", 0, comboBoxState_e.ValueNotSet,
+                AddComboItems(AddComboItems(new ObservableDisableableDictionary(), 0, "Discharge FET"), 1, ioItems));
+            settingsFields.Add("txtAutoRecovery", 32, 1, 1, "Automatic Recovery", 0);
+            settingsFields.Add("cbChargerSwitchType", 33, 1, 1, "Charger Switch Type", 0, comboBoxState_e.ValueNotSet,
+                AddComboItems(AddComboItems(new ObservableDisableableDictionary(), 1, "Charge FET"), 2, ioItems));
+            settingsFields.Add("cbLoadWakeup", 34, 1, 1, "Load Wake-up Input", 0, comboBoxState_e.ValueNotSet,
+                AddComboItems(AddComboItems(new ObservableDisableableDictionary(), 0, "Disabled"), 1, ioInputs));
+            settingsFields.Add("cbChargerDetection", 35, 1, 1, "Charger Detection Input", 0, comboBoxState_e.ValueNotSet,
+                AddComboItems(AddComboItems(new ObservableDisableableDictionary(), 1, "Internal"), 2, ioInputs));
+            settingsFields.Add("cbDisplaySpeedSensorInput", 36, 1, 1, "Speed Sensor Input", 0, comboBoxState_e.ValueNotSet,
+                AddComboItems(new ObservableDisableableDictionary(), 0, "Disabled", "DIDO1", "DIDO2"));
+            settingsFields.Add("cbLoadPrecharge", 37, 1, 1, "Load Pre-charge", 0, comboBoxState_e.ValueNotSet,
+                AddComboItems(AddComboItems(AddComboItems(new ObservableDisableableDictionary(), 0, "Disabled"), 2, "Discharge FET"), 3, ioItems));
+            settingsFields.Add("cbLoadPrechargeDuration", 38, 1, 1, "Load Pre-charge Duration", 0, comboBoxState_e.ValueNotSet,
+                AddComboItems(new ObservableDisableableDictionary(), 0, "0.1 s", "0.2 s", "0.5 s", "1.0 s", "2.0 s", "3.0 s", "4.0 s", "5.0 s"));
+            settingsFields.Add("cbTemperatureSensorType", 39, 1, 1, "Temperature Sensor Type", 0, comboBoxState_e.ValueNotSet,
+                AddComboItems(new ObservableDisableableDictionary(), 0, "Dual 10K NTC Sensor", "Multipoint Active Sensor"));
+            settingsFields.Add("cbMode", 40, 1, 1, "Operation Mode", 0, comboBoxState_e.ValueNotSet,
+                AddComboItems(new ObservableDisableableDictionary(), 0, "Dual Port", "Single Port"));
+            settingsFields.Add("cbSinglePortST", 41, 1, 1, "Single Port Switch Type", 0, comboBoxState_e.ValueNotSet,
+                AddComboItems(AddComboItems(new ObservableDisableableDictionary(), 0, "Internal FET"), 1, ioItems));
+            settingsFields.Add("cbDisplayBroadcast", 42, 1, 1, "Display Broadcast Period", 0, comboBoxState_e.ValueNotSet,
+                AddComboItems(new ObservableDisableableDictionary(), 0, "Disabled", "0.1 s", "0.2 s", "0.5 s", "1.0 s", "2.0 s", "5.0 s", "10.0 s"));
+            settingsFields.Add("cbDisplayProtocol", 43, 1, 1, "Display Protocol", 0, comboBoxState_e.ValueNotSet,
+                AddComboItems(new ObservableDisableableDictionary(), 0, "CA V3", "ASCII", "SOC BAR"));
+
+            zeroSettingsFields = new TripleDictionary1();
+            SettingsComboboxes = new Dictionary<string, int>();
+            foreach (KeyValuePair<string, RegisterQuattro> field in settingsFields)
+            {
+                if (field.Value.comboBoxItems != null)
+                {
+                    SettingsComboboxes.Add(field.Key, field.Value.startRegister);
+                }
+            }
+            // The combo boxes bind their items to the *Property getters of this window.
+            DataContext = this;
+
+            bmsInterface = new CommunicationInterface(tBoxTx, tBoxRx, ref lblComStatus, ref lblOnlineStatus);
+            modbusDriver = new Modbus(ref bmsInterface);
+            zalvatiaDriver = new ZalvatiaProtocol(ref bmsInterface);
+            ener = new EnerBus(ref bmsInterface);
+
+            liveDataWindow = new LiveDataTab();
+            liveDataWindow_Buf = liveDataWindow;
+            recordsWindow = new RecordsTab();
+            eventsWindow = new EventsTab();
+            settingsWindow = new SettingsTab();
+            idTab = new IDTab();
+
+            rxBuffer = new ushort[REGS_TO_READ];
+            rxBuffer_local = new ushort[REGS_TO_READ];
+            logRxBuffer = new ushort[REGS_TO_READ];
+            txBuffer = new ushort[REGS_TO_READ];
+            minSettingsValues = new short[SettRegistersCnt];
+            maxSettingsValues = new short[SettRegistersCnt];
+            events = new byte[1];
+            oldTimes = new DateTime[MAX_EVENTS_NUM];
+            activeSettingsFields = new List<string>();
+            comboboxesToCheck = new List<string>();
+            textBoxList = new List<TextBox>();
+
+            eventsRanges.fault = new EventRangeMinMax(0x01, 0x30);
+            eventsRanges.warning = new EventRangeMinMax(0x31, 0x60);
+            eventsRanges.information = new EventRangeMinMax(0x61, 0x8F);
+            eventsRanges.onlineStatus = new EventRangeMinMax(0x90, 0x9B);
+
+            dataLog = new Logger();
+            cultInfo = CultureInfo.CurrentCulture;
+            openFirmwareDialog = new OpenFileDialog();
+            ask = true;
+            // After the unit restarts, this event makes the events be read in full again.
+            bmsStartedEvent = (byte)eventMessage["System Started"];
+
+            PrepareDgvRecords();
+            PrepareTableRecords();
+            PrepareDgvEvents();
+            PrepareTableEvents();
+            EnableEventsTxtCb();
+
+            dTimerDateTime = new DispatcherTimer();
+            InitClockTimer(dTimerDateTime);
+            blinkTimer = new DispatcherTimer();
+            InitBlinkTimer(blinkTimer);
+            dGUITimer = new System.Windows.Forms.Timer();
+            InitGUITimer(dGUITimer);
+
+            isTaskRunning = true;
+            modbusTask = Task.Factory.StartNew(() => { ModbusCommunication(); });
+        }
+
+        /// <summary>
+        /// Adds the items of a settings combo box in the order given. Their codes, the values the unit
+        /// keeps in the register, count up from firstCode.
+        /// </summary>
+        private static ObservableDisableableDictionary AddComboItems(ObservableDisableableDictionary items, int firstCode, params string[] keys)
+        {
+            foreach (string key in keys)
+            {
+                CommonZALVATIAStuff.bmsIO io;
+                Enum.TryParse(key.Split(' ')[0], out io);
+                items.Add(key, new CommonZALVATIAStuff.ZalvatiaComboBoxItem(firstCode++, true, io));
+            }
+            return items;
+        }
+
         #region Functions
 
         #region Functions for serial firmware uploading
