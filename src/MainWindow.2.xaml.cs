@@ -233,10 +233,11 @@ namespace Battery_Insider
         {
             TextBox TB = (TextBox)sender;
             settingsFetchFromBmsStoped = true;
-            if ((sender is TextBox) && (!string.IsNullOrEmpty(((TextBox)sender).Text.Replace(" ", ""))))
+            if ((sender is TextBox) && (!string.IsNullOrEmpty(((TextBox)sender).Text.Replace(" ", ""))) && (((TextBox)sender).Text.Replace(" ", "") != "-"))
             {
                 // Commas become dots so both decimal separators parse under the invariant culture.
-                // This throws on text that is not numeric.
+                // A lone "-" (an unset value) is skipped above; other text that is not numeric
+                // still throws.
                 activeTextBoxValue = Double.Parse(((TextBox)sender).Text.Replace(",", "."), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
                                NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint,
                                CultureInfo.InvariantCulture);

@@ -121,11 +121,11 @@ namespace Battery_Insider
                               // regsToBeSent being updated.
                               Double txtBoxValue = Double.Parse(((TextBox)comp).Text.Replace(",", "."), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign |
                                                                               NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CultureInfo.InvariantCulture);
-                              // The scaled value is cast to ushort, which drops the fraction. For
-                              // example, "3.65" with factor 1000 gives 3650.
+                              // The scaled value is rounded to the nearest whole number before the
+                              // cast to ushort. For example, "4.02" with factor 1000 gives 4020.
                               txtBoxValue *= settingsFields[key].registerFactor;
                               txBuffer[buffPointer++] = (ushort)quattroRegister;
-                              txBuffer[buffPointer++] = (ushort)txtBoxValue;
+                              txBuffer[buffPointer++] = (ushort)Math.Round(txtBoxValue);
                            }
                            else if (quantity == 2)
                            {

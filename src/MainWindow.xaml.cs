@@ -348,9 +348,9 @@ namespace Battery_Insider
             settingsFields.Add("txtBattCapacity", 6, 1, 100, "Battery Capacity (Ah)", 1);
             settingsFields.Add("txtNumSeriesCells", 7, 1, 1, "Number of Cells in Series", 0);
             settingsFields.Add("txtAllowDisbalace", 8, 1, 1, "Allowed Disbalance (mV)", 0);
-            settingsFields.Add("txtDisplayPulsesPerUnit", 12, 2, 1, "Pulses per Distance Unit", 0);
             settingsFields.Add("cbDisplayDistanceUnit", 14, 1, 1, "Distance Unit", 0, comboBoxState_e.ValueNotSet,
                 AddComboItems(new ObservableDisableableDictionary(), (int)distanceUnit.METERS, "Meters", "Kilometers", "Feet", "Miles", "Yards"));
+            settingsFields.Add("txtDisplayPulsesPerUnit", 12, 2, 1, "Pulses per Distance Unit", 0);
             settingsFields.Add("txtOverVoltCutOff", 15, 1, 1000, "Over-Voltage Cutoff (V)", 2);
             settingsFields.Add("txtUnderVoltCutOff", 16, 1, 1000, "Under-Voltage Cutoff (V)", 2);
             settingsFields.Add("txtDischOverCurCutOff", 17, 1, 1, "Discharging Over-Current Cutoff (A)", 0);
@@ -359,7 +359,7 @@ namespace Battery_Insider
             settingsFields.Add("txtLowTempCutOff", 20, 1, 1, "Low Temperature Cutoff (C)", 0);
             settingsFields.Add("cbExtCurrentSensorType", 27, 1, 1, "External Current Sensor Type", 0, comboBoxState_e.ValueNotSet,
                 AddComboItems(new ObservableDisableableDictionary(), 0, "DHAB S/133 (75A/750A)", "ECS-50 (125A)", "ECS-100 (250A)", "ECS-150 (375A)", "ECS-200 (500A)", "ECS-240 (600A)", "ECS-250 (625A)"));
-            settingsFields.Add("txtNewSOC", 28, 1, 1, "State of Charge (%)", 0);
+            settingsFields.Add("txtNewSOC", 28, 1, 1, "", 0);
             settingsFields.Add("chBoxSafetyOptions", 29, 1, 1, "Safety Options", 0);
             settingsFields.Add("cbChargerTypes", 30, 1, 1, "Charger Type", 0, comboBoxState_e.ValueNotSet,
                 AddComboItems(new ObservableDisableableDictionary(), 0, "Variable", "Generic CC/CV", "CAN"));

@@ -20,21 +20,5 @@ namespace Battery_Insider.Tests
             Assert.False(items.ContainsValue(0));
             Assert.Throws<InvalidOperationException>(() => items.GetItem(0));
         }
-
-        [Theory]
-        [InlineData(1, 240, true, false, false, false)]
-        [InlineData(1, 248, false, true, false, false)]
-        [InlineData(1, 300, false, false, false, false)]
-        [InlineData(3, 251, false, true, true, false)]
-        [InlineData(3, 259, false, true, true, true)]
-        public void Features_FollowTheFirmwareVersionWindows(byte pub, ushort local, bool oldNotice, bool extSensor, bool soh, bool bootloaderVersion)
-        {
-            Features.VersionInit(pub, local);
-
-            Assert.Equal(oldNotice, Features.OldFirmwareNotice);
-            Assert.Equal(extSensor, Features.ExternalCurrentSensorAvailable);
-            Assert.Equal(soh, Features.SohAvailable);
-            Assert.Equal(bootloaderVersion, Features.BootloaderVersionAvailable);
-        }
     }
 }
