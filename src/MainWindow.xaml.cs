@@ -462,9 +462,7 @@ namespace Battery_Insider
         {
             foreach (string key in keys)
             {
-                CommonZALVATIAStuff.bmsIO io;
-                Enum.TryParse(key.Split(' ')[0], out io);
-                items.Add(key, new CommonZALVATIAStuff.ZalvatiaComboBoxItem(firstCode++, true, io));
+                items.Add(key, new CommonZALVATIAStuff.ZalvatiaComboBoxItem(firstCode++, true, CommonZALVATIAStuff.bmsIO.UNKNOWN));
             }
             return items;
         }
