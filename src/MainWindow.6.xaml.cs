@@ -651,8 +651,8 @@ namespace Battery_Insider
                                             case 3:
                                                 {
                                                     // The active-tab fill accepts SettingsViewUpdated or
-                                                    // SettingsNotRead. The inactive-tab fill below
-                                                    // accepts SettingsChecked or SettingsNotRead.
+                                                    // SettingsBufferEmpty. The inactive-tab fill below
+                                                    // accepts SettingsChecked or SettingsBufferEmpty.
                                                     if (!settingsFetchFromBmsStoped && settingsWindow.knownMinMax && (settingsState == MainWindow.settingsState_e.SettingsViewUpdated || settingsState == MainWindow.settingsState_e.SettingsBufferEmpty))
                                                     {
                                                         restartStopSettings = false;
