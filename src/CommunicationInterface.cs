@@ -1153,8 +1153,7 @@ namespace Battery_Insider
                 }
                 try
                 {
-                    // The whole 1024-byte buffer is sent, not just the part the headers and CRC
-                    // filled in.
+                    // AddCRC has trimmed cmd to the built frame, so only the frame is sent.
                     if (SendData(cmd, cmd.Length) == e_operationStatus.IOException)
                     {
                         return false; //CLOSINO JEI KLAIDA
@@ -1302,8 +1301,10 @@ namespace Battery_Insider
 
             Regex r = new Regex(@"(COM\d+)");
             List<string> portStrings = new List<string>();
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity");
-            foreach (ManagementObject obj in searcher.Get())
+            // The searcher and its results hold system handles, so both are disposed after the loop.
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity"))
+            using (ManagementObjectCollection devices = searcher.Get())
+            foreach (ManagementObject obj in devices)
             {
                 string name = obj["Name"] as string;
                 string deviceId = obj["DeviceID"] as string;
@@ -1370,10 +1371,10 @@ namespace Battery_Insider
         {
             List<string> portStrings = new List<string>();
             String[] arrPortName;
-            ManagementObjectSearcher searchProcedure = new ManagementObjectSearcher(
-                "SELECT * FROM Win32_PnPEntity");
-
-            foreach (ManagementObject item in searchProcedure.Get())
+            using (ManagementObjectSearcher searchProcedure = new ManagementObjectSearcher(
+                "SELECT * FROM Win32_PnPEntity"))
+            using (ManagementObjectCollection devices = searchProcedure.Get())
+            foreach (ManagementObject item in devices)
             {
                 // PNPDeviceID is read with ToString before any null check on it.
                 if (item != null &&

@@ -80,7 +80,7 @@ namespace Battery_Insider
                     {
                         // For a function code not listed below, the caller's original length is
                         // kept. GetSettingsValues relies on this to pass its own computed size.
-                        byte count = (byte)(response.Length);
+                        int count = response.Length;
                         switch (response[1])
                         {
                             // Each listed function code has a fixed total frame length, including
@@ -332,8 +332,8 @@ namespace Battery_Insider
                                   new Action(() => { tBoxR.Background = Brushes.DarkGreen; }));
 
 
-                    // A continuation packet that fails its CRC is skipped. Its data is not added,
-                    // the status is set and reading goes on with the next packet.
+                    // A continuation packet that fails its CRC ends the read as failed, so an
+                    // incomplete event list is not taken as the whole log.
                     while (getPackets != 0) //if package has more packets - get them
                     {
                         //3. Get the response
@@ -365,6 +365,7 @@ namespace Battery_Insider
                         else
                         {
                             enerbusStatus = "CRC error";
+                            return false;
                         }
                     }
                     eventsList = list;
@@ -491,7 +492,13 @@ namespace Battery_Insider
                     }
 
                     // Unlike ReadEvents, the result holds whole raw packets joined together, with
-                    // each packet's header and CRC bytes included.
+                    // each packet's header and CRC bytes included. A packet that fails its CRC
+                    // ends the read as failed.
+                    if (!CheckResponse(bytesFromPort))
+                    {
+                        enerbusStatus = "CRC error";
+                        return false;
+                    }
                     list = bytesFromPort;
 
                     while (packetsCouter != 0)
@@ -506,14 +513,14 @@ namespace Battery_Insider
                         //4. Check CRC
                         if (CheckResponse(bytesFromPort))
                         {
-                            // Concat allocates a new array on every packet, and a packet that
-                            // fails its CRC is left out.
+                            // Concat allocates a new array on every packet.
                             list = list.Concat(bytesFromPort).ToArray();
                             enerbusStatus = "Read successful";
                         }
                         else
                         {
                             enerbusStatus = "CRC error";
+                            return false;
                         }
                     }
                     temperatures = list;
@@ -569,6 +576,11 @@ namespace Battery_Insider
                         return false;
                     }
 
+                    if (!CheckResponse(bytesFromPort))
+                    {
+                        enerbusStatus = "CRC error";
+                        return false;
+                    }
                     list = bytesFromPort;
 
                     while (packetsCouter != 0)
@@ -589,6 +601,7 @@ namespace Battery_Insider
                         else
                         {
                             enerbusStatus = "CRC error";
+                            return false;
                         }
                     }
                     cellsVoltages = list;
@@ -749,6 +762,7 @@ namespace Battery_Insider
                         else
                         {
                             enerbusStatus = "CRC error";
+                            return false;
                         }
                     }
 

@@ -475,11 +475,11 @@ namespace Battery_Insider
         }
 
         /// <summary>
-        /// Appends to the current data log file; the success flag from WriteCsv is not passed on.
+        /// Appends to the current data log file and passes on the success flag from WriteCsv.
         /// </summary>
-        public void WriteDataLog(string data)
+        public bool WriteDataLog(string data)
         {
-            WriteCsv(dataLogFileName, data);
+            return WriteCsv(dataLogFileName, data);
         }
 
     }

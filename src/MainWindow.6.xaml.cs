@@ -902,11 +902,17 @@ namespace Battery_Insider
                                                 settingsWindow.FillData(logRxBuffer);
                                                 dataLog.FormSettingsString(settingsWindow, dataLog.firmwareVersion, dataLog.hardwareVersion,
                                                     dataLog.hardwareSerial, dataLog.scadaVersion, ref dataStringToFile);
-                                                dataLog.WriteCsv(dataLog.GetDataLogFileName(), dataStringToFile);
+                                                if (!dataLog.WriteCsv(dataLog.GetDataLogFileName(), dataStringToFile))
+                                                {
+                                                    throw new IOException("The data log file could not be written.");
+                                                }
                                                 // Cleared after the settings block is written, so
                                                 // that block is not repeated in later rows.
                                                 dataStringToFile = " ";
-                                                dataLog.WriteCsv(dataLog.GetDataLogFileName(), dataLog.liveHeader);
+                                                if (!dataLog.WriteCsv(dataLog.GetDataLogFileName(), dataLog.liveHeader))
+                                                {
+                                                    throw new IOException("The data log file could not be written.");
+                                                }
                                                 txtLogStatus.Dispatcher.BeginInvoke(new Action(() =>
                                                 {
                                                     txtLogStatus.Background = Brushes.DarkGreen;
@@ -933,7 +939,10 @@ namespace Battery_Insider
                                                 Thread.Sleep(30);
                                                 liveDataWindow.FillData(logRxBuffer);
                                                 liveDataWindow_Buf = liveDataWindow;
-                                                dataLog.WriteCsv(dataLog.GetDataLogFileName(), dataStringToFile);
+                                                if (!dataLog.WriteCsv(dataLog.GetDataLogFileName(), dataStringToFile))
+                                                {
+                                                    throw new IOException("The data log file could not be written.");
+                                                }
                                                 txtLogStatus.Dispatcher.BeginInvoke(new Action(() =>
                                                 {
                                                     txtLogStatus.Background = Brushes.DarkGreen;
@@ -944,15 +953,19 @@ namespace Battery_Insider
                                             {
                                                 // A failed read still writes a blank row, which
                                                 // keeps the rows in step with the interval.
-                                                dataLog.WriteCsv(dataLog.GetDataLogFileName(), " ");
+                                                if (!dataLog.WriteCsv(dataLog.GetDataLogFileName(), " "))
+                                                {
+                                                    throw new IOException("The data log file could not be written.");
+                                                }
                                             }
                                         }
                                     }
                                 }
                                 catch (Exception)
                                 {
-                                    // Any error while logging turns logging off until it is
-                                    // enabled again.
+                                    // Any error while logging, a row that could not be
+                                    // written included, turns logging off until it is enabled
+                                    // again.
                                     dataLog.enableLogging = false;
                                     if (!lorratoError[10])
                                     {

@@ -353,7 +353,11 @@ namespace Battery_Insider
                     // This writes through sp, but the reply is read through bmsInterface in
                     // GetResponse.
                     sp.Write(message, 0, message.Length);
-                    GetResponse(ref response);
+                    if (GetResponse(ref response) == false)
+                    {
+                        zalvatiaStatus = "No response from BMS";
+                        return false;
+                    }
                 }
                 catch (Exception ex)
                 {
