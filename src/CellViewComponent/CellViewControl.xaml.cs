@@ -145,8 +145,8 @@ namespace CellViewComponent
         /// <summary>
         /// Draws one stacked bar per cell from cellBuffer, which must hold at least cellCount
         /// values. Bit i of balancingFlags marks cell i+1 as balancing, so the 16-bit mask covers
-        /// the 16-cell maximum. A count outside 4..16 leaves both series empty and still returns
-        /// true.
+        /// the 16-cell maximum. A count outside 4..16 leaves both series and the labels empty and
+        /// still returns true.
         /// </summary>
         public bool UpdateCellView(ref float[] cellBuffer, UInt16 cellCount, UInt16 balancingFlags, float balanceToVoltage)
         {
@@ -172,17 +172,19 @@ namespace CellViewComponent
                     {
                         // The lower segment is drawn at balanceToVoltage and the upper segment
                         // gets the rest, so the stacked bar still totals the cell voltage.
-                        newBalanceVoltage = voltage - balanceToVoltage;
-                        // A segment too thin to see is raised to the minimum and the lower segment
-                        // is shortened to keep the total. Example: 3.90 V cell, target 3.85 V, 0.1
-                        // V minimum gives 3.80 + 0.10.
+                        float cellBalanceToVoltage = balanceToVoltage;
+                        newBalanceVoltage = voltage - cellBalanceToVoltage;
+                        // A segment too thin to see is raised to the minimum and this cell's lower
+                        // segment is shortened to keep the total; the target stays the same for
+                        // the next cells. Example: 3.90 V cell, target 3.85 V, 0.1 V minimum gives
+                        // 3.80 + 0.10.
                         if (newBalanceVoltage < lowestBalanceVoltage)
                         {
                             newBalanceVoltage = (float)lowestBalanceVoltage;
-                            balanceToVoltage = (float)(voltage - newBalanceVoltage);
+                            cellBalanceToVoltage = (float)(voltage - newBalanceVoltage);
                         }
 
-                        chartBatVoltage.Series["voltagesNoBal"].Points.AddXY((double)(i + 1), (double)(balanceToVoltage));
+                        chartBatVoltage.Series["voltagesNoBal"].Points.AddXY((double)(i + 1), (double)(cellBalanceToVoltage));
                         chartBatVoltage.Series["voltagesBal"].Points.AddXY((double)(i + 1), (newBalanceVoltage));
 
                         // The label is anchored to the upper segment, so it follows the top of the
@@ -213,6 +215,10 @@ namespace CellViewComponent
                 // After the loop i equals cellCount, so with the 0.5 minimum each bar sits centred
                 // in a unit slot. Example: 8 cells give an axis of 0.5..8.5.
                 chartBatVoltage.ChartAreas["chartArea1"].AxisX.Maximum = 0.5 + i;
+            }
+            else
+            {
+                Clear();
             }
             return (true);
         }
@@ -291,6 +297,10 @@ namespace CellViewComponent
                 minPixelPosition = (yAxis.ValueToPixelPosition(yAxis.Minimum));
                 maxPixelPosition = (yAxis.ValueToPixelPosition(yAxis.Maximum));
 
+                /* don't display any text boxes on top of the chart limit */
+                if (maxPixelPosition > 10)
+                    maxPixelPosition = maxPixelPosition - 10;
+
                 if (stackChart.Series["voltagesBal"].Points.Count > 0)
                 {
                     for (i = 0; i < stackChart.Series["voltagesBal"].Points.Count; i++)
@@ -305,10 +315,6 @@ namespace CellViewComponent
 
                             /* don't display any text boxes on top of bar value graph - move up 20 pixels */
                             voltagePixelPosition = voltagePixelPosition - 20;
-
-                            /* don't display any text boxes on top of the chart limit */
-                            if (maxPixelPosition > 10)
-                                maxPixelPosition = maxPixelPosition - 10;
 
                             // The label is kept no higher than the top limit and no lower than 20
                             // px above the axis bottom. Example: top limit at pixel 40 and bar top
