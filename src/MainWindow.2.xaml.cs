@@ -214,7 +214,13 @@ namespace Battery_Insider
 
                     txBoxDataLogFilename.Text = "Data Log File Name: " + fileName.ToString();
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    // No file to log into: the error is shown and a second click takes the stop
+                    // branch above, which turns logging off again.
+                    MessageBox.Show(ex.Message, "Warning...");
+                    BtnStartLog_Click(sender, e);
+                }
             }
         }
 
@@ -236,12 +242,16 @@ namespace Battery_Insider
             if ((sender is TextBox) && (!string.IsNullOrEmpty(((TextBox)sender).Text.Replace(" ", ""))) && (((TextBox)sender).Text.Replace(" ", "") != "-"))
             {
                 // Commas become dots so both decimal separators parse under the invariant culture.
-                // A lone "-" (an unset value) is skipped above; other text that is not numeric
-                // still throws.
-                activeTextBoxValue = Double.Parse(((TextBox)sender).Text.Replace(",", "."), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
+                // A lone "-" (an unset value) is skipped above and other text that is not numeric
+                // here; both keep the previous value.
+                double enteredValue;
+                if (Double.TryParse(((TextBox)sender).Text.Replace(",", "."), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
                                NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint,
-                               CultureInfo.InvariantCulture);
-                settingsChanged = true;
+                               CultureInfo.InvariantCulture, out enteredValue))
+                {
+                    activeTextBoxValue = enteredValue;
+                    settingsChanged = true;
+                }
             }
         }
 
@@ -342,14 +352,12 @@ namespace Battery_Insider
                             }
 
                             // The pulses-per-unit value is converted to pulses per kilometer using
-                            // the selected distance unit. UInt32.Parse throws on fractions or
-                            // negatives, and that is caught below.
+                            // the selected distance unit. A fraction is rounded to whole pulses, as
+                            // the upload does.
                             if (settingTextBox.Name.Equals("txtDisplayPulsesPerUnit"))
                             {
                                 convertedPulsesPerKilometer = settingsWindow.GetPulsesPerKilometer(settingsFields.SingleOrDefault(p => p.Key == txtDisplayPulsesPerUnit.Name), ref maxSettingsValues, GetComboBoxSelectedItemName(ref cbDisplayDistanceUnit),
-                                   UInt32.Parse(txtDisplayPulsesPerUnit.Text.Replace(",", "."), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
-                                                     NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint,
-                                                     CultureInfo.InvariantCulture));
+                                   (uint)Math.Round(newTextBoxValue));
                             }
 
                             settingsFields[settingTextBox.Name].registerComboBoxState = comboBoxState_e.ValueSetByUser;
@@ -485,7 +493,7 @@ namespace Battery_Insider
                     TB.Background = Brushes.Red;
                     SetTextBoxBlink(TB, 1000, activeLogTextBoxOldValue);
                 }
-                else if ((activeLogTextBoxNewValue != activeTextBoxValue) && settingsLogChanged)
+                else if ((activeLogTextBoxNewValue != activeLogTextBoxOldValue) && settingsLogChanged)
                 {
                     settingsLogChanged = false;
                     TB.Background = Brushes.Green;
@@ -576,7 +584,7 @@ namespace Battery_Insider
         {
             if (!isSettingsReadOnly && (box.SelectedItem != null))
             {
-                if (box.SelectedItem.ToString() == oldPeripheralsComboBoxValue)
+                if (((KeyValuePair<string, ZalvatiaComboBoxItem>)box.SelectedItem).Key == oldPeripheralsComboBoxValue)
                 {
                     settingsFetchFromBmsStoped = false;
                     return;
@@ -858,6 +866,13 @@ namespace Battery_Insider
                     }
                     catch
                     {
+                        // The interface is handed back to the polling loop, which may be waiting
+                        // for the pulse the lock block above did not reach.
+                        needInterface = false;
+                        lock (_interfaceLocker)
+                        {
+                            Monitor.Pulse(_interfaceLocker);
+                        }
                         MessageBox.Show("Something wrong, please check connection!", "Warning...");
 
                         isTaskRunning = true;
@@ -979,15 +994,16 @@ namespace Battery_Insider
                         choppedFile = GetFileInChunks(tmpFilename, MAX_CHUNK_SIZE, MAX_CHUNK_COUNT, ref chunckCount, ref lastPacketSize);
                         Array.Resize(ref choppedFile, chunckCount);
                         // A previous bootloader task is told to finish and awaited before a new
-                        // one starts, so two tasks never talk over the serial line at once.
-                        if (bootloaderTask != null)
+                        // one starts, so two tasks never talk over the serial line at once. A file
+                        // that could not be read leaves no chunks, and then no upload starts.
+                        if (bootloaderTask != null && chunckCount > 0)
                         {
                             bootloaderFinished = true;
                             bootloaderTask.Wait();
                             bootloaderFinished = false;
                             bootloaderTask = Task.Factory.StartNew(() => { BootloaderCom(choppedFile, lastPacketSize); });
                         }
-                        if (ask)
+                        if (ask && chunckCount > 0)
                         {
                             ask = false;
                             bootloaderTask = Task.Factory.StartNew(() => { BootloaderCom(choppedFile, lastPacketSize); });

@@ -214,7 +214,8 @@ namespace Battery_Insider
                 }
 
                 // Read or parse errors stop loading at the failing line; lines applied before it
-                // stay set, and the status still reports success.
+                // stay set, the error is shown and the status says the load did not finish.
+                string loadStatus = "Status: Configuration loaded from file";
                 try
                 {
                     using (TextReader read = new StreamReader(filename, false))
@@ -225,13 +226,14 @@ namespace Battery_Insider
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    loadStatus = "Status: Configuration not fully loaded from file";
+                    MessageBox.Show(ex.Message, "Warning...");
                 }
                 this.ReportIOMultipleUsage();
                 SetSettingsToolTips();
-                lblConfigurationStatus.Content = "Status: Configuration loaded from file";
+                lblConfigurationStatus.Content = loadStatus;
             }
             else
             {
@@ -268,7 +270,9 @@ namespace Battery_Insider
 
                 try
                 {
-                    using (TextWriter write = new StreamWriter(fileName, false))
+                    // The lines are gathered first and the file is written only once all of them
+                    // are, so a save that stops early leaves an existing file as it was.
+                    using (StringWriter write = new StringWriter())
                     {
                         foreach (var item in settingsFields)
                         {
@@ -280,8 +284,7 @@ namespace Battery_Insider
                                     if (((TextBox)data).Visibility != Visibility.Hidden)
                                     {
                                         // A "-" text box means an unset value. Saving stops with a
-                                        // warning, and the file is left holding only the lines
-                                        // written so far.
+                                        // warning, and nothing is written to the file.
                                         if (!((TextBox)data).Text.Equals("-"))
                                         {
                                             if (item.Value.registerText != "")
@@ -315,13 +318,14 @@ namespace Battery_Insider
                         // Proccess_CheckBox_Load accepts on load.
                         write.WriteLine(lblExtCurrSensInvert.Content + ": " + (cBoxExtCurrSensInvert.IsChecked == true ? "1" : "0"));
                         write.WriteLine(lblDisableSwDiagnostics.Content + ": " + (cBoxDisableSwDiagnostics.IsChecked == true ? "1" : "0"));
+                        File.WriteAllText(fileName, write.ToString());
                     }
 
                     lblConfigurationStatus.Content = "Status: Configuration saved to file";
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    MessageBox.Show(ex.Message, "Warning...");
                 }
             }
             else
@@ -584,9 +588,9 @@ namespace Battery_Insider
             // stays in the tooltip and opens on click.
             if (toolTipStr.Length < 40)
             {
-                // The click handler is removed before the short branch and added in the long
-                // branch. Removing a handler that is not attached does nothing, so repeated calls
-                // are harmless here.
+                // The click handler is removed in both branches and added again only in the long
+                // one, so it is attached at most once. Removing a handler that is not attached
+                // does nothing, so repeated calls are harmless here.
                 this.lblLastEvent.PreviewMouseLeftButtonDown -= new MouseButtonEventHandler(this.LastEventClick);
                 this.lblLastEvent.Content = " " + toolTipStr;
 
@@ -596,6 +600,7 @@ namespace Battery_Insider
             else
             {
                 this.lblLastEvent.Content = toolTipStr.Substring(0, 35) + "...";
+                this.lblLastEvent.PreviewMouseLeftButtonDown -= new MouseButtonEventHandler(this.LastEventClick);
                 this.lblLastEvent.PreviewMouseLeftButtonDown += new MouseButtonEventHandler(this.LastEventClick);
 
                 ToolTipService.SetIsEnabled(lblLastEvent, true);
@@ -751,7 +756,7 @@ namespace Battery_Insider
                 {
                     for (int i = 0; i < existingRows - MAX_EVENTS_WINDOW; i++)
                     {
-                        this.dgvEvents.Rows.RemoveAt(MAX_EVENTS_WINDOW - i);
+                        this.dgvEvents.Rows.RemoveAt(MAX_EVENTS_WINDOW);
                     }
                 }
                 for (int i = 0; i < numberReadEvents; i++)

@@ -302,7 +302,7 @@ namespace Battery_Insider
         {
             int oldIndex = comboboxesToCheck.IndexOf(itemString);
 
-            if (oldIndex > 0)
+            if (oldIndex >= 0)
             {
                 string item = list[oldIndex];
                 list.RemoveAt(oldIndex);
@@ -510,10 +510,10 @@ namespace Battery_Insider
             else if (txtDisplayPulsesPerUnit.Background == System.Windows.Media.Brushes.Red)
             {
                 // The unit value is converted back to pulses per kilometer through the settings
-                // window helper. uint.Parse rejects a negative or fractional value.
+                // window helper. A fraction is rounded to whole pulses, as the upload does.
                 convertedPulsesPerKilometer = settingsWindow.GetPulsesPerKilometer(settingsFields.SingleOrDefault(p => p.Key == txtDisplayPulsesPerUnit.Name), ref maxSettingsValues,
                                                                     GetComboBoxSelectedItemName(ref cbDisplayDistanceUnit),
-                                                                    uint.Parse(txtDisplayPulsesPerUnit.Text.Replace(",", "."), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture));
+                                                                    (uint)Math.Round(pulseValue));
                 settingsFields[txtDisplayPulsesPerUnit.Name].registerComboBoxState = comboBoxState_e.ValueSetByUser;
                 txtDisplayPulsesPerUnit.Background = System.Windows.Media.Brushes.Green;
             }
@@ -541,7 +541,7 @@ namespace Battery_Insider
                 switch (regQnt)
                 {
                     case 1:
-                        if (regQnt == 6 || regQnt == 28)
+                        if (startReg == 6 || startReg == 28)
                         {
                             allowedMinValue = (ushort)minSettingsValues[startReg];
                             allowedMaxValue = ((ushort)maxSettingsValues[startReg] & 0xFFFF);

@@ -129,13 +129,12 @@ namespace Battery_Insider
                            }
                            else if (quantity == 2)
                            {
-                              // The value is cast to UInt32 before the factor is applied, so the
-                              // fraction is lost first. For example, "12.7" with factor 10 becomes
-                              // 12 * 10 = 120, not 127. Only the integer part of the factor is
-                              // used.
-                              UInt32 txtBoxValue = (UInt32)Double.Parse(((TextBox)comp).Text.Replace(",", "."), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign |
-                                                                              NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CultureInfo.InvariantCulture);
-                              txtBoxValue *= (UInt32)settingsFields[key].registerFactor;
+                              // The factor is applied before the value is rounded to a whole
+                              // number, as for one register. For example, "12.7" with factor 10
+                              // becomes 127.
+                              UInt32 txtBoxValue = (UInt32)Math.Round(Double.Parse(((TextBox)comp).Text.Replace(",", "."), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign |
+                                                                              NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CultureInfo.InvariantCulture)
+                                                                 * settingsFields[key].registerFactor);
                               // Pulses-per-unit is recomputed from the selected distance unit.
                               // This replaces the factor-scaled value just computed.
                               if (key == "txtDisplayPulsesPerUnit")

@@ -116,9 +116,11 @@ namespace Battery_Insider
                                     }
 
                                     // This event is never set, so WaitOne works as a plain 1000 ms
-                                    // delay between probes.
-                                    var ev = new AutoResetEvent(false);
-                                    ev.WaitOne(1000);
+                                    // delay between probes. It is disposed after each wait.
+                                    using (var ev = new AutoResetEvent(false))
+                                    {
+                                        ev.WaitOne(1000);
+                                    }
                                 }
 
                             }

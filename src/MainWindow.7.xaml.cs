@@ -63,7 +63,7 @@ namespace Battery_Insider
                         // regLoad_IO_Used tells the Dual Port branch whether the load IO must be
                         // taken back from the input pickers.
                         regLoad_IO_Used = true;
-                        if (Is_IO_Available(regLoad_IO) && IsIoSupportedByHw(bmsIO.UNKNOWN, ioDirection.Input))
+                        if (Is_IO_Available(regLoad_IO) && IsIoSupportedByHw(regLoad_IO, ioDirection.Input))
                         {
                             CbEnableIO(cbLoadWakeup, regLoad_IO);
                             CbEnableIO(cbChargerDetection, regLoad_IO);
@@ -193,14 +193,13 @@ namespace Battery_Insider
         private bool IsIoUsedByMe(bmsIO io, String boxName)
         {
             List<KeyValuePair<string, RegisterQuattro>> list = IoUsedByElement(io);
-            if (list.Capacity == 0)
+            if (list.Count == 0)
                 return true;
-            else if (list.Capacity > 1)
+            else if (list.Count > 1)
                 return false;
             else
             {
-                list[0].Key.Equals(boxName);
-                return true;
+                return list[0].Key.Equals(boxName);
             }
         }
 

@@ -490,18 +490,23 @@ namespace Battery_Insider
 
             try
             {
-                // File.Open with FileMode.Open throws if the file is missing; the catch below
-                // shows the message and the chunk array is still returned, with realCount and
-                // lastChunkSize left as the caller passed them.
-                using (BinaryReader reader = new BinaryReader(File.Open(fileName, FileMode.Open)))
+                // File.OpenRead throws if the file is missing; the catch below shows the message
+                // and the chunk array is still returned, with realCount and lastChunkSize left as
+                // the caller passed them. The file is opened for reading only, so a read-only
+                // file or one another program is reading can be used.
+                using (BinaryReader reader = new BinaryReader(File.OpenRead(fileName)))
                 {
                     reader.BaseStream.Position = 0;
                     // The outer while runs only once in the usual case, because the inner loops
-                    // break out as soon as the stream is fully read. If the file is larger than
-                    // maxChunkCount * maxChunkSize, the chunk loop runs past its limit and the
-                    // while starts again at chunk 0, writing over data already read.
+                    // break out as soon as the stream is fully read. A file larger than
+                    // maxChunkCount * maxChunkSize comes back here with every chunk filled and is
+                    // refused, rather than read again from chunk 0 over the data already read.
                     while (reader.BaseStream.Position != reader.BaseStream.Length)
                     {
+                        if (chunkCount == maxChunkCount)
+                        {
+                            throw new IOException("The firmware file is larger than " + (maxChunkCount * maxChunkSize) + " bytes.");
+                        }
                         // Chunks fill in order, and each chunk is filled completely before the
                         // next one starts, so every chunk except the last holds exactly
                         // maxChunkSize bytes.
@@ -573,8 +578,8 @@ namespace Battery_Insider
             lock (_interfaceLocker)
             {
                 // The loop runs until the finished state is reached or any state raises
-                // errorHandler. An exception does not end it; the catch only waits and leaves
-                // update mode, and then the same state is tried again.
+                // errorHandler. An exception ends it too: the catch waits, leaves update mode and
+                // raises errorHandler, so a link that keeps failing does not hold the lock.
                 while ((bootloaderFinished == false) && (errorHandler == false))
                 {
                     try
@@ -775,6 +780,7 @@ namespace Battery_Insider
                         {
                             SetFirmwareMode(this, 0);
                         }));
+                        errorHandler = true;
                     }
                 }
                 // After the loop the read timeout is set back to 1000 ms, needInterface is
