@@ -475,11 +475,15 @@ namespace Battery_Insider
         }
 
         /// <summary>
-        /// Appends to the current data log file and passes on the success flag from WriteCsv.
+        /// Appends to the current data log file. A row that WriteCsv could not write throws, so the
+        /// caller's error handling sees it instead of the row being lost silently.
         /// </summary>
-        public bool WriteDataLog(string data)
+        public void WriteDataLog(string data)
         {
-            return WriteCsv(dataLogFileName, data);
+            if (!WriteCsv(dataLogFileName, data))
+            {
+                throw new IOException("The data log file could not be written.");
+            }
         }
 
     }

@@ -904,17 +904,11 @@ namespace Battery_Insider
                                                 settingsWindow.FillData(logRxBuffer);
                                                 dataLog.FormSettingsString(settingsWindow, dataLog.firmwareVersion, dataLog.hardwareVersion,
                                                     dataLog.hardwareSerial, dataLog.scadaVersion, ref dataStringToFile);
-                                                if (!dataLog.WriteCsv(dataLog.GetDataLogFileName(), dataStringToFile))
-                                                {
-                                                    throw new IOException("The data log file could not be written.");
-                                                }
+                                                dataLog.WriteDataLog(dataStringToFile);
                                                 // Cleared after the settings block is written, so
                                                 // that block is not repeated in later rows.
                                                 dataStringToFile = " ";
-                                                if (!dataLog.WriteCsv(dataLog.GetDataLogFileName(), dataLog.liveHeader))
-                                                {
-                                                    throw new IOException("The data log file could not be written.");
-                                                }
+                                                dataLog.WriteDataLog(dataLog.liveHeader);
                                                 txtLogStatus.Dispatcher.BeginInvoke(new Action(() =>
                                                 {
                                                     txtLogStatus.Background = Brushes.DarkGreen;
@@ -941,10 +935,7 @@ namespace Battery_Insider
                                                 Thread.Sleep(30);
                                                 liveDataWindow.FillData(logRxBuffer);
                                                 liveDataWindow_Buf = liveDataWindow;
-                                                if (!dataLog.WriteCsv(dataLog.GetDataLogFileName(), dataStringToFile))
-                                                {
-                                                    throw new IOException("The data log file could not be written.");
-                                                }
+                                                dataLog.WriteDataLog(dataStringToFile);
                                                 txtLogStatus.Dispatcher.BeginInvoke(new Action(() =>
                                                 {
                                                     txtLogStatus.Background = Brushes.DarkGreen;
@@ -955,10 +946,7 @@ namespace Battery_Insider
                                             {
                                                 // A failed read still writes a blank row, which
                                                 // keeps the rows in step with the interval.
-                                                if (!dataLog.WriteCsv(dataLog.GetDataLogFileName(), " "))
-                                                {
-                                                    throw new IOException("The data log file could not be written.");
-                                                }
+                                                dataLog.WriteDataLog(" ");
                                             }
                                         }
                                     }
