@@ -1158,7 +1158,7 @@ namespace Battery_Insider
                     {
                         return false; //CLOSINO JEI KLAIDA
                     }
-                    if (GetResponse1(ref response) == false)
+                    if (GetResponseSkippingLeadingZero(ref response) == false)
                     {
                         return false; //CLOSINO JEI KLAIDA
                     }
@@ -1181,7 +1181,7 @@ namespace Battery_Insider
                     Array.Resize(ref response, 22);
                     try
                     {
-                        if (GetResponse1(ref response) == false)
+                        if (GetResponseSkippingLeadingZero(ref response) == false)
                         {
                             return false; //CLOSINO JEI KLAIDA
                         }
@@ -1250,7 +1250,7 @@ namespace Battery_Insider
         /// <summary>
         /// The caller's array length sets how many bytes are read.
         /// </summary>
-        private Boolean GetResponse1(ref Byte[] response)
+        private Boolean GetResponseSkippingLeadingZero(ref Byte[] response)
         {
             e_operationStatus observedStatus = e_operationStatus.NotSet;
             try

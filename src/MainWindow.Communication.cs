@@ -57,11 +57,11 @@ namespace Battery_Insider
                     }
                     catch (Exception)
                     {
-                        // Errors are only latched in lorratoError by index; the loop itself
+                        // Exceptions are only latched in exceptionCaught by index; the loop itself
                         // carries on.
-                        if (!lorratoError[1])
+                        if (!exceptionCaught[1])
                         {
-                            lorratoError[1] = true;
+                            exceptionCaught[1] = true;
                         }
                     }
 
@@ -380,9 +380,9 @@ namespace Battery_Insider
                                 }
                                 catch (Exception)
                                 {
-                                    if (!lorratoError[2])
+                                    if (!exceptionCaught[2])
                                     {
-                                        lorratoError[2] = true;
+                                        exceptionCaught[2] = true;
                                     }
 
                                 }
@@ -485,9 +485,9 @@ namespace Battery_Insider
                                 }
                                 catch (Exception)
                                 {
-                                    if (!lorratoError[3])
+                                    if (!exceptionCaught[3])
                                     {
-                                        lorratoError[3] = true;
+                                        exceptionCaught[3] = true;
                                     }
                                 }
                             }
@@ -547,9 +547,9 @@ namespace Battery_Insider
                                 }
                                 catch (Exception)
                                 {
-                                    if (!lorratoError[5])
+                                    if (!exceptionCaught[5])
                                     {
-                                        lorratoError[5] = true;
+                                        exceptionCaught[5] = true;
                                     }
                                 }
                             }
@@ -619,9 +619,9 @@ namespace Battery_Insider
                                 }
                                 catch (Exception)
                                 {
-                                    if (!lorratoError[4])
+                                    if (!exceptionCaught[4])
                                     {
-                                        lorratoError[4] = true;
+                                        exceptionCaught[4] = true;
                                     }
                                 }
                             }
@@ -670,9 +670,9 @@ namespace Battery_Insider
                                     }
                                     catch (Exception)
                                     {
-                                        if (!lorratoError[7])
+                                        if (!exceptionCaught[7])
                                         {
-                                            lorratoError[7] = true;
+                                            exceptionCaught[7] = true;
                                         }
                                     }
                                 }
@@ -870,9 +870,9 @@ namespace Battery_Insider
                                     }
                                     catch (Exception)
                                     {
-                                        if (!lorratoError[8])
+                                        if (!exceptionCaught[8])
                                         {
-                                            lorratoError[8] = true;
+                                            exceptionCaught[8] = true;
                                         }
                                     }
                                 }
@@ -957,9 +957,9 @@ namespace Battery_Insider
                                     // written included, turns logging off until it is enabled
                                     // again.
                                     dataLog.enableLogging = false;
-                                    if (!lorratoError[10])
+                                    if (!exceptionCaught[10])
                                     {
-                                        lorratoError[10] = true;
+                                        exceptionCaught[10] = true;
                                     }
                                 }
 

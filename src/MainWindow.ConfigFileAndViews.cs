@@ -860,9 +860,9 @@ namespace Battery_Insider
             {
                 // A failure here is only recorded in flag slot 16; the exception is not rethrown
                 // and the grid may be left partly updated.
-                if (!this.lorratoError[16])
+                if (!this.exceptionCaught[16])
                 {
-                    this.lorratoError[16] = true;
+                    this.exceptionCaught[16] = true;
                 }
             }
         }
@@ -950,9 +950,9 @@ namespace Battery_Insider
             {
                 // Errors from the full refresh are recorded in flag slot 15 and otherwise
                 // swallowed.
-                if (!this.lorratoError[15])
+                if (!this.exceptionCaught[15])
                 {
-                    this.lorratoError[15] = true;
+                    this.exceptionCaught[15] = true;
                 }
             }
         }
@@ -1016,12 +1016,12 @@ namespace Battery_Insider
 
         private void UpdatePulsesPerUnitToolTip()
         {
-            double val1 = 0;
-            double val2 = 0;
+            double minValue = 0;
+            double maxValue = 0;
             
-            if (GetAlowedMinMax(this.txtDisplayPulsesPerUnit.Name.ToString(), ref val1, ref val2))
+            if (GetAlowedMinMax(this.txtDisplayPulsesPerUnit.Name.ToString(), ref minValue, ref maxValue))
             {
-                string toolTip = "Min. Value: " + val1.ToString("0.00", toolTipCulture) + " | Max. Value: " + val2.ToString("0.00", toolTipCulture);
+                string toolTip = "Min. Value: " + minValue.ToString("0.00", toolTipCulture) + " | Max. Value: " + maxValue.ToString("0.00", toolTipCulture);
                 this.txtDisplayPulsesPerUnit.ToolTip = toolTip;
             }
         }

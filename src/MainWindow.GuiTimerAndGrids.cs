@@ -95,9 +95,9 @@ namespace Battery_Insider
                 // Each section has its own try, so a failure here does not stop the live data or
                 // settings sections; the flag at this index only records that a failure happened,
                 // once.
-                if (lorratoError[12] == false)
+                if (exceptionCaught[12] == false)
                 {
-                    lorratoError[12] = true;
+                    exceptionCaught[12] = true;
                 }
             }//catch
             #endregion CONNECTION STATUS
@@ -144,9 +144,9 @@ namespace Battery_Insider
             }//try
             catch (Exception ex)
             {
-                if (lorratoError[13] == false)
+                if (exceptionCaught[13] == false)
                 {
-                    lorratoError[13] = true;
+                    exceptionCaught[13] = true;
                 }
             }//catch
             #endregion LIVE DATA TAB
@@ -172,9 +172,9 @@ namespace Battery_Insider
             }
             catch (Exception ex)
             {
-                if (lorratoError[14] == false)
+                if (exceptionCaught[14] == false)
                 {
-                    lorratoError[14] = true;
+                    exceptionCaught[14] = true;
                 }
             }
             #endregion

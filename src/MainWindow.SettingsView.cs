@@ -860,16 +860,16 @@ namespace Battery_Insider
             // textBoxList is added to on each call and never cleared here.
             textBoxList.AddRange(GetTabTextBoxes(grdCellSettings));
 
-            IEnumerable<TextBox> textBox_frt_1 = grdCriticalEvents.Children.OfType<TextBox>();
-            foreach (TextBox textBox_new_0 in textBox_frt_1)
+            IEnumerable<TextBox> criticalEventsTextBoxes = grdCriticalEvents.Children.OfType<TextBox>();
+            foreach (TextBox textBox in criticalEventsTextBoxes)
             {
-                textBoxList.Add(textBox_new_0);
+                textBoxList.Add(textBox);
             }
 
-            IEnumerable<TextBox> textBox_frt_2 = grdDisplay0.Children.OfType<TextBox>();
-            foreach (TextBox textBox_new_1 in textBox_frt_2)
+            IEnumerable<TextBox> displayTextBoxes = grdDisplay0.Children.OfType<TextBox>();
+            foreach (TextBox textBox in displayTextBoxes)
             {
-                textBoxList.Add(textBox_new_1);
+                textBoxList.Add(textBox);
             }
 
             foreach (Control c in textBoxList)

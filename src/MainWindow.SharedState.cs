@@ -99,9 +99,9 @@ namespace Battery_Insider
         /*
          * Built-in function to run the Modbus communication
          */
-        private void gi()
+        private void RunModbusCommunication()
         {
-            // Wraps ModbusCommunication under a short name without adding any behaviour.
+            // Wraps ModbusCommunication without adding any behaviour.
             ModbusCommunication();
         }
 

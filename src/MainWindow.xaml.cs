@@ -321,7 +321,7 @@ namespace Battery_Insider
 
         #region Cell View variables
 
-        bool[] lorratoError = new bool[] { false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false };
+        bool[] exceptionCaught = new bool[] { false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false };
 
         #endregion
 

@@ -416,7 +416,7 @@ namespace Battery_Insider
                         return false;
                     }
 
-                    if (GetResponse1(ref response) == false)
+                    if (GetResponseSkippingLeadingZero(ref response) == false)
                     {
                         return false;
                     }
@@ -438,11 +438,11 @@ namespace Battery_Insider
                         return false;
                     }
 
-                    // The resize keeps the first six bytes, but GetResponse1 then overwrites the
-                    // array from index 0 or 1.
+                    // The resize keeps the first six bytes, but GetResponseSkippingLeadingZero then
+                    // overwrites the array from index 0 or 1.
                     Array.Resize(ref response, 22);
 
-                    if (GetResponse1(ref response) == false)
+                    if (GetResponseSkippingLeadingZero(ref response) == false)
                     {
                         return false;
                     }
@@ -483,7 +483,7 @@ namespace Battery_Insider
 
             try
             {
-                if (GetResponse1(ref response) == false)
+                if (GetResponseSkippingLeadingZero(ref response) == false)
                 {
                     return false;
                 }
@@ -587,7 +587,7 @@ namespace Battery_Insider
 
             try
             {
-                if (GetResponse1(ref response) == false)
+                if (GetResponseSkippingLeadingZero(ref response) == false)
                 {
                     return false;
                 }
@@ -630,7 +630,7 @@ namespace Battery_Insider
 
             try
             {
-                if (GetResponse1(ref response) == false)
+                if (GetResponseSkippingLeadingZero(ref response) == false)
                 {
                     return false;
                 }
@@ -692,7 +692,7 @@ namespace Battery_Insider
                     {
                         return false;
                     }
-                    if (GetResponse1(ref response) == false)
+                    if (GetResponseSkippingLeadingZero(ref response) == false)
                     {
                         return false;
                     }
@@ -761,7 +761,7 @@ namespace Battery_Insider
         /// <summary>
         /// To check the written data (Fixed length, extra data may be there for which CRC check will fail)
         /// </summary>
-        private bool GetResponse1(ref byte[] response)
+        private bool GetResponseSkippingLeadingZero(ref byte[] response)
         {
             int i = 0;
             CommunicationInterface.e_operationStatus status = CommunicationInterface.e_operationStatus.NotSet;
