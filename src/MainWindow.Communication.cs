@@ -367,14 +367,14 @@ namespace Battery_Insider
 
                                         // Needs at least five stable reads and non-zero firmware,
                                         // hardware, type and sensor values. Until then each pass
-                                        // pauses for MAX_DATA_LOST_PACKETS ms.
+                                        // pauses for 10 ms.
                                         if (bmsTypeCnt > 4 && lastKnownFwVer != 0 && lastKnownHwVer != 0 && IDTab.bmsType != 0 && IDTab.currentSensor != 0)
                                         {
                                             IDTab.deviceKnown = true;
                                         }
                                         else
                                         {
-                                            Thread.Sleep(MAX_DATA_LOST_PACKETS);
+                                            Thread.Sleep(10);
                                         }
                                     }
                                 }
@@ -450,7 +450,7 @@ namespace Battery_Insider
                                                     {
                                                         SetCellChartRanges(tempMin, tempMax);
                                                     }));
-                                                    Thread.Sleep(MAX_DATA_LOST_PACKETS);
+                                                    Thread.Sleep(10);
                                                     // Set only when both voltages are non-zero, so a
                                                     // zero reading makes the next pass try again.
                                                     LiveDataTab.cellViewMinMaxKnown = true;
@@ -940,7 +940,7 @@ namespace Battery_Insider
                                                 {
                                                     txtLogStatus.Background = Brushes.DarkGreen;
                                                 }));
-                                                Thread.Sleep(MAX_DATA_LOST_PACKETS);
+                                                Thread.Sleep(10);
                                             }
                                             else
                                             {

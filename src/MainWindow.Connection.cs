@@ -307,8 +307,7 @@ namespace Battery_Insider
 
                eventsWindow.NoteEventsFullReadPerformed();
 
-               // MAX_DATA_LOST_PACKETS is used here as a sleep time in milliseconds.
-               Thread.Sleep(MAX_DATA_LOST_PACKETS);
+               Thread.Sleep(10);
 
                // The buffer is shrunk to one byte before reuse. Later ReadEvents calls are passed
                // it by ref.
@@ -321,7 +320,7 @@ namespace Battery_Insider
          }
          else
          {
-            Thread.Sleep(MAX_DATA_LOST_PACKETS);
+            Thread.Sleep(10);
 
             success = false;
             success = ener.ReadEvents(1, MAX_EVENTS_WINDOW, ref events, tBoxTx, tBoxRx);

@@ -149,9 +149,9 @@ namespace Battery_Insider
                 int_LogMaxSize = 2;
                 txtLogMaxSize.Text = "2";
             }
-            else if (int_LogMaxSize > MAX_CHUNK_COUNT)
+            else if (int_LogMaxSize > 1024)
             {
-                int_LogMaxSize = MAX_CHUNK_COUNT;
+                int_LogMaxSize = 1024;
                 txtLogMaxSize.Text = "1024";
             }
             dataLog.SetMaxFileSize(int_LogMaxSize);
@@ -188,12 +188,12 @@ namespace Battery_Insider
                             // Each pass strips the previous three-character "(n)" before adding
                             // the next number, e.g. "..._17(0)" becomes "..._17(1)".
                             fileName = fileName.Remove((fileName.Length - 3), 3);
-                            if (i > MAX_DATA_LOST_PACKETS)
+                            // From 11 on, the previous suffix has four characters, and from 101 on
+                            // five, so one more character is removed for each.
+                            if (i > 10)
                             {
                                 fileName = fileName.Remove((fileName.Length - 1), 1);
                             }
-                            // From 101 on, the previous suffix has four characters, so one more
-                            // character is removed.
                             if (i > 100)
                             {
                                 fileName = fileName.Remove((fileName.Length - 1), 1);
@@ -901,7 +901,7 @@ namespace Battery_Insider
                 settingsFetchFromBmsStoped = false;
             }
             settingsState = settingsState_e.SettingsBufferEmpty;
-            Thread.Sleep(MAX_DATA_LOST_PACKETS);
+            Thread.Sleep(10);
         }
 
         /// <summary>

@@ -570,8 +570,7 @@ namespace Battery_Insider
             {
                 SetFirmwareMode(this, 1);
             }));
-            // This reuses MAX_DATA_LOST_PACKETS as a 10 ms pause.
-            Thread.Sleep(MAX_DATA_LOST_PACKETS);
+            Thread.Sleep(10);
             // needInterface is raised before taking _interfaceLocker so that the polling side can
             // give up the link; the lock is then held for the whole upload.
             needInterface = true;
