@@ -611,7 +611,7 @@ namespace Battery_Insider
             e_operationStatus retVal = e_operationStatus.Success;
             // The lost threshold is 3 timeouts in a row when the link was up, and 20 otherwise.
             // After more than 60 in a row, any link state but SearchingForPeer closes the port.
-            UInt16 TIMEOUTS_LIMIT = 20;
+            UInt16 TIMEOUTS_LIMIT = CommonConstants.LINK_LOST_SUBSEQUENT_TIMEOUT;
             if (linkStatus == e_linkStatus.Up)
             {
                 TIMEOUTS_LIMIT = 3;
@@ -676,7 +676,7 @@ namespace Battery_Insider
                     {
                         subsequentTimeoutsCount++;
 
-                        if (subsequentTimeoutsCount > 60)
+                        if (subsequentTimeoutsCount > CommonConstants.MAX_ALLOWED_SUBSEQUENT_TIMEOUT)
                         {
                             Close();
                             portCloseReason = CommunicationInterface.e_portCloseReason.TimeoutCountsReached;
@@ -716,7 +716,7 @@ namespace Battery_Insider
         public e_operationStatus ReceiveData(ref Byte[] buffer, Int32 byteCnt)
         {
             e_operationStatus retVal = e_operationStatus.Success;
-            UInt16 TIMEOUTS_LIMIT = 20;
+            UInt16 TIMEOUTS_LIMIT = CommonConstants.LINK_LOST_SUBSEQUENT_TIMEOUT;
             if (linkStatus == e_linkStatus.Up)
             {
                 TIMEOUTS_LIMIT = 3;
@@ -783,7 +783,7 @@ namespace Battery_Insider
                     {
                         subsequentTimeoutsCount++;
 
-                        if (subsequentTimeoutsCount > 60)
+                        if (subsequentTimeoutsCount > CommonConstants.MAX_ALLOWED_SUBSEQUENT_TIMEOUT)
                         {
                             Close();
                             portCloseReason = CommunicationInterface.e_portCloseReason.TimeoutCountsReached;
@@ -825,7 +825,7 @@ namespace Battery_Insider
         public e_operationStatus ReadByte(ref Byte rxByte)
         {
             e_operationStatus retVal = e_operationStatus.Success;
-            UInt16 TIMEOUTS_LIMIT = 20;
+            UInt16 TIMEOUTS_LIMIT = CommonConstants.LINK_LOST_SUBSEQUENT_TIMEOUT;
 
             if (linkStatus == e_linkStatus.Up)
             {
@@ -886,7 +886,7 @@ namespace Battery_Insider
                     {
                         subsequentTimeoutsCount++;
 
-                        if (subsequentTimeoutsCount > 60)
+                        if (subsequentTimeoutsCount > CommonConstants.MAX_ALLOWED_SUBSEQUENT_TIMEOUT)
                         {
                             Close();
                             portCloseReason = CommunicationInterface.e_portCloseReason.TimeoutCountsReached;
@@ -1017,7 +1017,7 @@ namespace Battery_Insider
                         else if (taskRunnig == true)
                         {
                             String status = null;     // jei atsako, tai busim bootloader
-                            if (ZalvatiaProbe(1, ref status) == true)
+                            if (ZalvatiaProbe(CommonConstants.BOOT_SLAVE_ADDR, ref status) == true)
                             {
                                 goodPort = openPort;
                                 // The labels belong to the UI thread, so changes are posted
@@ -1132,8 +1132,8 @@ namespace Battery_Insider
 
         public Boolean ZalvatiaProbe(int slaveAddr, ref string status)
         {
-            Byte[] cmd = new Byte[1024];
-            Byte[] response = new Byte[6];
+            Byte[] cmd = new Byte[CommonConstants.MAX_FIRMWARE_PACKET];
+            Byte[] response = new Byte[CommonConstants.ACK_LENGTH];
 
             int cmdkey = 0x00;
             int key = 0x00;
@@ -1144,8 +1144,8 @@ namespace Battery_Insider
             {
                 // key is the write index into cmd. Each header call appends and moves it on, so
                 // these three calls must stay in this order: data link, transport, then CRC.
-                ZalvatiaProtocol.AddDataLinkHeader(5, 0, slaveAddr, ref cmd, ref key);
-                ZalvatiaProtocol.AddTransportHeader(5, cmdkey, data, aux, ref cmd, ref key);
+                ZalvatiaProtocol.AddDataLinkHeader((byte)commandID.FirmwareUpdate, 0, slaveAddr, ref cmd, ref key);
+                ZalvatiaProtocol.AddTransportHeader((byte)payloadFirmType.FirmCPUStatus, cmdkey, data, aux, ref cmd, ref key);
                 ZalvatiaProtocol.AddCRC(ref cmd, ref key);
                 if (DiscardOutBuffer() == e_operationStatus.IOException || DiscardInBuffer() == e_operationStatus.IOException)
                 {
@@ -1172,13 +1172,13 @@ namespace Battery_Insider
                 // The probe passes only on a good CRC, a link prefix of 4, and a source ID equal
                 // to the slave address sent. So a board at another address is not taken as the
                 // target.
-                if ((ZalvatiaProtocol.CheckResponseCRC(response)) && (ZalvatiaProtocol.GetLinkInfoPrefix(response) == 4) && (ZalvatiaProtocol.GetLinkSourceID(response) == (Byte)slaveAddr))
+                if ((ZalvatiaProtocol.CheckResponseCRC(response)) && (ZalvatiaProtocol.GetLinkInfoPrefix(response) == CommonConstants.ACK_LSB_NIBBLE) && (ZalvatiaProtocol.GetLinkSourceID(response) == (Byte)slaveAddr))
                 {
                     CommonFunctions.DebugPrint("Write successful");
                     // The first 6 bytes are the acknowledge. The buffer is then grown to 22 and
                     // read again from index 0, so the status reply overwrites the acknowledge
                     // bytes.
-                    Array.Resize(ref response, 22);
+                    Array.Resize(ref response, CommonConstants.STATUS_LENGTH);
                     try
                     {
                         if (GetResponseSkippingLeadingZero(ref response) == false)

@@ -110,7 +110,7 @@ namespace Battery_Insider
                                         break;
                                     }
 
-                                    if (bmsInterface.ZalvatiaProbe(1, ref str))
+                                    if (bmsInterface.ZalvatiaProbe(CommonConstants.BOOT_SLAVE_ADDR, ref str))
                                     {
                                         bmsInterface.interfaceState = CommunicationInterface.e_intefaceStates.InBootloader;
                                     }
@@ -409,7 +409,7 @@ namespace Battery_Insider
                                             // Registers 300..349 are the settings block. It is
                                             // passed to the settings view only when its bounds are
                                             // already known.
-                                            isOk = modbusDriver.SendFc3(1, 300, 50, ref rxBuffer, tBoxTx, tBoxRx);
+                                            isOk = modbusDriver.SendFc3(CommonConstants.MODBUS_SLAVE_ADDR, 300, 50, ref rxBuffer, tBoxTx, tBoxRx);
 
                                             if (isOk)
                                             {
@@ -507,7 +507,7 @@ namespace Battery_Insider
                                         {
                                             // The restart request is cleared whatever
                                             // ResetBMSField returns, so it is sent only once.
-                                            ener.ResetBMSField(170, 5);
+                                            ener.ResetBMSField(170, (byte)resetType.RESTART_BMS);
                                             Thread.Sleep(50);
                                             needRestartBMS = false;
                                         }
@@ -519,7 +519,7 @@ namespace Battery_Insider
                                         {
                                             // Clearing events and records is retried on every pass
                                             // until ResetBMSField reports success.
-                                            if (ener.ResetBMSField(170, 1))
+                                            if (ener.ResetBMSField(170, (byte)resetType.RESET_EVENTS))
                                             {
                                                 Thread.Sleep(100);
                                                 needCleanEvents = false;
@@ -537,7 +537,7 @@ namespace Battery_Insider
                                             // Blocks records handling until the next live-data
                                             // fill clears the block again.
                                             blockRecordsLCV = true;
-                                            if (ener.ResetBMSField(170, 2))
+                                            if (ener.ResetBMSField(170, (byte)resetType.RESET_RECORDS))
                                             {
                                                 Thread.Sleep(50);
                                                 needCleanRecords = false;
@@ -614,7 +614,7 @@ namespace Battery_Insider
                                     else
                                     {
                                         isOk = false;
-                                        isOk = modbusDriver.SendFc3(1, tabStartAddr, tabRegs, ref rxBuffer, tBoxTx, tBoxRx);
+                                        isOk = modbusDriver.SendFc3(CommonConstants.MODBUS_SLAVE_ADDR, tabStartAddr, tabRegs, ref rxBuffer, tBoxTx, tBoxRx);
                                     }
                                 }
                                 catch (Exception)
@@ -733,7 +733,7 @@ namespace Battery_Insider
                                             }
                                             // Uses rxBuffer_local so the active-tab data in
                                             // rxBuffer is not overwritten.
-                                            var isOk2 = modbusDriver.SendFc3(1, start, howMuchRegs, ref rxBuffer_local, tBoxTx, tBoxRx);
+                                            var isOk2 = modbusDriver.SendFc3(CommonConstants.MODBUS_SLAVE_ADDR, start, howMuchRegs, ref rxBuffer_local, tBoxTx, tBoxRx);
                                             if (isOk2)
                                             {
                                                 switch (tabToRead)
@@ -893,7 +893,7 @@ namespace Battery_Insider
                                         if (dataLog.isNewLog)
                                         {
                                             isOk = false;
-                                            isOk = modbusDriver.SendFc3(1, 300, 50, ref logRxBuffer, tBoxTx, tBoxRx);
+                                            isOk = modbusDriver.SendFc3(CommonConstants.MODBUS_SLAVE_ADDR, 300, 50, ref logRxBuffer, tBoxTx, tBoxRx);
                                             if (isOk)
                                             {
                                                 dataLog.isNewLog = false;
@@ -923,7 +923,7 @@ namespace Battery_Insider
                                         {
                                             startTime = DateTime.Now;
                                             isOk = false;
-                                            isOk = modbusDriver.SendFc3(1, 0, 60, ref logRxBuffer, tBoxTx, tBoxRx);
+                                            isOk = modbusDriver.SendFc3(CommonConstants.MODBUS_SLAVE_ADDR, 0, 60, ref logRxBuffer, tBoxTx, tBoxRx);
 
                                             if (isOk)
                                             {
@@ -997,7 +997,7 @@ namespace Battery_Insider
                                 continue;
                             }
 
-                            if (bmsInterface.ZalvatiaProbe(1, ref str))
+                            if (bmsInterface.ZalvatiaProbe(CommonConstants.BOOT_SLAVE_ADDR, ref str))
                             {
                                 // Invoke rather than BeginInvoke, so the labels are cleared before
                                 // the state switches to InBootloader.
@@ -1039,7 +1039,7 @@ namespace Battery_Insider
             // Array.Copy takes minValues.Length and maxValues.Length elements, so regQuantity must
             // be at least those lengths or the copy throws.
             short[] vBuf = new short[regQuantity];
-            if (EN.GetSettingsValues(170, regQuantity, 1, ref vBuf))
+            if (EN.GetSettingsValues(170, regQuantity, (byte)settingsType.MIN_VALUES, ref vBuf))
             {
                 Array.Copy(vBuf, minValues, minValues.Length);
             }
@@ -1048,7 +1048,7 @@ namespace Battery_Insider
                 return false;
             }
 
-            if (EN.GetSettingsValues(170, regQuantity, 2, ref vBuf))
+            if (EN.GetSettingsValues(170, regQuantity, (byte)settingsType.MAX_VALUES, ref vBuf))
             {
                 Array.Copy(vBuf, maxValues, maxValues.Length);
             }

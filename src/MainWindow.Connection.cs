@@ -262,11 +262,11 @@ namespace Battery_Insider
       }
 
       /// <summary>
-      /// Until the full read has been noted as done, reads the whole event log with ReadEvents(1,
-      /// 18) and hands it to the events window. After that, each call reads up to MAX_EVENTS_WINDOW
-      /// new events. lastEventCode gets the code at byte 7, or 0xFF when no event was read.
-      /// hotEventFound is set when any new event code equals hotEvent. The method sleeps on the
-      /// calling thread, so it should not run on the UI thread.
+      /// Until the full read has been noted as done, reads the whole event log with ALL_EVENTS and
+      /// hands it to the events window. After that, each call reads the new events with NEW_EVENTS.
+      /// lastEventCode gets the code at byte 7, or 0xFF when no event was read. hotEventFound is
+      /// set when any new event code equals hotEvent. The method sleeps on the calling thread, so
+      /// it should not run on the UI thread.
       /// </summary>
       public bool GetAndShowEvents(ref byte lastEventCode, byte hotEvent, ref bool hotEventFound)
       {
@@ -281,7 +281,7 @@ namespace Battery_Insider
             CommonZALVATIAStuff.CommonFunctions
                .DebugPrint(((events.Length / 4) - 1).ToString());
 
-            success = ener.ReadEvents(1, 18, ref events, tBoxTx, tBoxRx);
+            success = ener.ReadEvents(1, (byte)eventsType.ALL_EVENTS, ref events, tBoxTx, tBoxRx);
             if (success)
             {
                // Byte 7 is taken as the code of the latest event. Shorter replies leave
@@ -323,7 +323,7 @@ namespace Battery_Insider
             Thread.Sleep(10);
 
             success = false;
-            success = ener.ReadEvents(1, MAX_EVENTS_WINDOW, ref events, tBoxTx, tBoxRx);
+            success = ener.ReadEvents(1, (byte)eventsType.NEW_EVENTS, ref events, tBoxTx, tBoxRx);
             if (success)
             {
                CommonZALVATIAStuff.CommonFunctions.DebugPrint("New events, bytecount: " + events.Length);

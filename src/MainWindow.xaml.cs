@@ -568,7 +568,7 @@ namespace Battery_Insider
             // traffic on the link before this method takes the interface lock.
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                SetFirmwareMode(this, 1);
+                SetFirmwareMode(this, (byte)updateMode.ON);
             }));
             Thread.Sleep(10);
             // needInterface is raised before taking _interfaceLocker so that the polling side can
@@ -621,7 +621,7 @@ namespace Battery_Insider
                                     }));
                                     errorHandler = true;
                                     requestCounter = 0;
-                                    if (zalvatiaDriver.SendStatusReq(1, ref statusString) == false)
+                                    if (zalvatiaDriver.SendStatusReq(CommonZALVATIAStuff.CommonConstants.BOOT_SLAVE_ADDR, ref statusString) == false)
                                         errorHandler = true;
                                 }
                                 break;
@@ -651,7 +651,7 @@ namespace Battery_Insider
                                         SetInformation("No BMS Ready Signal", 0, dataToSend.Length);
                                     }));
                                     errorHandler = true;
-                                    zalvatiaDriver.SendStatusReq(1, ref statusString);
+                                    zalvatiaDriver.SendStatusReq(CommonZALVATIAStuff.CommonConstants.BOOT_SLAVE_ADDR, ref statusString);
                                 }
                                 break;
                             case "SEND_DATA":
@@ -677,7 +677,7 @@ namespace Battery_Insider
                                 }));
                                 // Chunk numbers sent to the unit are 1-based, together with the
                                 // total count.
-                                answer = zalvatiaDriver.SendFirmData(1, dataToSend[packetCounter], dataToSend.Length, packetCounter + 1, tBoxTx, tBoxRx);
+                                answer = zalvatiaDriver.SendFirmData(CommonZALVATIAStuff.CommonConstants.BOOT_SLAVE_ADDR, dataToSend[packetCounter], dataToSend.Length, packetCounter + 1, tBoxTx, tBoxRx);
                                 // An acknowledged chunk that is not the last one moves on to the
                                 // next and resets the lost-packet count. The acknowledged last
                                 // chunk goes to the third branch and moves to WAIT_FOR_DONE.
@@ -716,7 +716,7 @@ namespace Battery_Insider
                                             SetInformation("No Answer To Data Packet", packetCounter, 0);
                                         }));
                                         errorHandler = true;
-                                        zalvatiaDriver.SendStatusReq(1, ref statusString);
+                                        zalvatiaDriver.SendStatusReq(CommonZALVATIAStuff.CommonConstants.BOOT_SLAVE_ADDR, ref statusString);
                                     }
                                 }
                                 else if (packetCounter >= (dataToSend.Length - 1))
@@ -740,7 +740,7 @@ namespace Battery_Insider
                                     // as on success.
                                     errorHandler = true;
                                     isTaskRunning = true;
-                                    zalvatiaDriver.SendStatusReq(1, ref statusString);
+                                    zalvatiaDriver.SendStatusReq(CommonZALVATIAStuff.CommonConstants.BOOT_SLAVE_ADDR, ref statusString);
                                 }
                                 break;
                             case "BOOTLOADER_FINISHED":
@@ -759,7 +759,7 @@ namespace Battery_Insider
                                 }));
                                 Dispatcher.BeginInvoke(new Action(() =>
                                 {
-                                    SetFirmwareMode(this, 0);
+                                    SetFirmwareMode(this, (byte)updateMode.OFF);
                                 }));
                                 break;
                         }
@@ -768,7 +768,7 @@ namespace Battery_Insider
                         {
                             Dispatcher.BeginInvoke(new Action(() =>
                             {
-                                SetFirmwareMode(this, 0);
+                                SetFirmwareMode(this, (byte)updateMode.OFF);
                             }));
                         }
                     }
@@ -777,7 +777,7 @@ namespace Battery_Insider
                         Thread.Sleep(100);
                         Dispatcher.BeginInvoke(new Action(() =>
                         {
-                            SetFirmwareMode(this, 0);
+                            SetFirmwareMode(this, (byte)updateMode.OFF);
                         }));
                         errorHandler = true;
                     }
@@ -884,10 +884,10 @@ namespace Battery_Insider
         {
             switch (mode)
             {
-                case 0:
+                case (byte)updateMode.OFF:
                     SetUpdateMode(false);
                     break;
-                case 1:
+                case (byte)updateMode.ON:
                     SetUpdateMode(true);
                     break;
                 default:

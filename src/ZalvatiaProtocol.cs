@@ -2,6 +2,7 @@ using System;
 using System.IO.Ports;
 using System.Windows;
 using System.Windows.Controls;
+using CommonZALVATIAStuff;
 
 namespace Battery_Insider
 {
@@ -330,8 +331,8 @@ namespace Battery_Insider
         /// </summary>
         public bool SendFirmReq(SerialPort sp, int slaveAddr, TextBox txt)
         {
-            byte[] message = new byte[1024];
-            byte[] response = new byte[6];
+            byte[] message = new byte[CommonConstants.MAX_FIRMWARE_PACKET];
+            byte[] response = new byte[CommonConstants.ACK_LENGTH];
 
             int frwrPayload = 0;
             int frwrBytesAdded = 0;
@@ -344,8 +345,8 @@ namespace Battery_Insider
                 sp.DiscardOutBuffer();
                 sp.DiscardInBuffer();
 
-                AddDataLinkHeader(5, 0, slaveAddr, ref message, ref frwrBytesAdded);
-                AddTransportHeader(0, frwrPayload, frwrTransPktCount, frwrTransCurPktCount, ref message, ref frwrBytesAdded);
+                AddDataLinkHeader((byte)commandID.FirmwareUpdate, 0, slaveAddr, ref message, ref frwrBytesAdded);
+                AddTransportHeader((byte)payloadFirmType.FirmUpdateReq, frwrPayload, frwrTransPktCount, frwrTransCurPktCount, ref message, ref frwrBytesAdded);
                 AddCRC(ref message, ref frwrBytesAdded);
 
                 try
@@ -365,7 +366,7 @@ namespace Battery_Insider
                     return false;
                 }
 
-                if (CheckResponseCRC(response) && GetLinkInfoPrefix(response) == 4 && GetLinkSourceID(response) == (byte)slaveAddr)
+                if (CheckResponseCRC(response) && GetLinkInfoPrefix(response) == CommonConstants.ACK_LSB_NIBBLE && GetLinkSourceID(response) == (byte)slaveAddr)
                 {
                     zalvatiaStatus = "Write successful";
                     return true;
@@ -388,8 +389,8 @@ namespace Battery_Insider
     /// </summary>
         public bool SendStatusReq(int slaveAddr, ref string status)
         {
-            byte[] message = new byte[1024];
-            byte[] response = new byte[6];
+            byte[] message = new byte[CommonConstants.MAX_FIRMWARE_PACKET];
+            byte[] response = new byte[CommonConstants.ACK_LENGTH];
             int frwrPayload = 0;
             int frwrBytesAdded = 0;
             int frwrTransPktCount = 1;
@@ -399,8 +400,8 @@ namespace Battery_Insider
             // acknowledgement, then with a 22-byte status packet.
             if (bmsInterface.isOpen)
             {
-                AddDataLinkHeader(5, 0, slaveAddr, ref message, ref frwrBytesAdded);
-                AddTransportHeader(5, frwrPayload, frwrTransPktCount, frwrTransCurPktCount, ref message, ref frwrBytesAdded);
+                AddDataLinkHeader((byte)commandID.FirmwareUpdate, 0, slaveAddr, ref message, ref frwrBytesAdded);
+                AddTransportHeader((byte)payloadFirmType.FirmCPUStatus, frwrPayload, frwrTransPktCount, frwrTransCurPktCount, ref message, ref frwrBytesAdded);
                 AddCRC(ref message, ref frwrBytesAdded);
 
                 if (bmsInterface.DiscardOutBuffer() == CommunicationInterface.e_operationStatus.IOException
@@ -427,7 +428,7 @@ namespace Battery_Insider
                     return false;
                 }
 
-                if (CheckResponseCRC(response) && GetLinkInfoPrefix(response) == 4 && GetLinkSourceID(response) == (byte)slaveAddr)
+                if (CheckResponseCRC(response) && GetLinkInfoPrefix(response) == CommonConstants.ACK_LSB_NIBBLE && GetLinkSourceID(response) == (byte)slaveAddr)
                 {
                     zalvatiaStatus = "Write successful";
 
@@ -440,7 +441,7 @@ namespace Battery_Insider
 
                     // The resize keeps the first six bytes, but GetResponseSkippingLeadingZero then
                     // overwrites the array from index 0 or 1.
-                    Array.Resize(ref response, 22);
+                    Array.Resize(ref response, CommonConstants.STATUS_LENGTH);
 
                     if (GetResponseSkippingLeadingZero(ref response) == false)
                     {
@@ -491,7 +492,7 @@ namespace Battery_Insider
                 if (CheckResponseCRC(response))
                 {
                     // A ready packet has payload type 1 and command 5.
-                    if (GetPayloadType(response) == 1 && GetCommandID(response) == 5)
+                    if (GetPayloadType(response) == (byte)payloadFirmType.FirmBMSReady && GetCommandID(response) == (byte)commandID.FirmwareUpdate)
                     {
                         zalvatiaStatus = "Ready Packet Received";
                         return true;
@@ -521,14 +522,14 @@ namespace Battery_Insider
         /// </summary>
         public bool SendFirmData(int slaveAddr, byte[] dataToSend, int totalPacks, int currentPack, TextBox tBoxT, TextBox tBoxR)
         {
-            byte[] message = new byte[1024];
-            byte[] response = new byte[6];
+            byte[] message = new byte[CommonConstants.MAX_FIRMWARE_PACKET];
+            byte[] response = new byte[CommonConstants.ACK_LENGTH];
             int tempBytesAdded = 0;
 
             if (bmsInterface.isOpen)
             {
-                AddDataLinkHeader(5, 0, slaveAddr, ref message, ref tempBytesAdded);
-                AddTransportHeader(7, dataToSend.Length, totalPacks, currentPack, ref message, ref tempBytesAdded);
+                AddDataLinkHeader((byte)commandID.FirmwareUpdate, 0, slaveAddr, ref message, ref tempBytesAdded);
+                AddTransportHeader((byte)payloadFirmType.FirmData, dataToSend.Length, totalPacks, currentPack, ref message, ref tempBytesAdded);
                 AddData(dataToSend, ref message, ref tempBytesAdded);
                 AddCRC(ref message, ref tempBytesAdded);
 
@@ -558,7 +559,7 @@ namespace Battery_Insider
                     return false;
                 }
 
-                if (CheckResponseCRC(response) && GetLinkInfoPrefix(response) == 4 && GetLinkSourceID(response) == (byte)slaveAddr)
+                if (CheckResponseCRC(response) && GetLinkInfoPrefix(response) == CommonConstants.ACK_LSB_NIBBLE && GetLinkSourceID(response) == (byte)slaveAddr)
                 {
                     zalvatiaStatus = "Write successful";
                     return true;
@@ -595,7 +596,7 @@ namespace Battery_Insider
                 if (CheckResponseCRC(response))
                 {
                     // A firmware-started packet is recognised by command ID 8 alone.
-                    if (GetCommandID(response) == 8)
+                    if (GetCommandID(response) == (byte)commandID.SystemStarted)
                     {
                         zalvatiaStatus = "FW Started Packet Received";
                         return true;
@@ -638,7 +639,7 @@ namespace Battery_Insider
                 if (CheckResponseCRC(response))
                 {
                     // A done packet is recognised by payload type 2 alone.
-                    if (GetPayloadType(response) == 2)
+                    if (GetPayloadType(response) == (byte)payloadFirmType.FirmDone)
                     {
                         zalvatiaStatus = "Done Packet Received";
                         return true;
@@ -664,8 +665,8 @@ namespace Battery_Insider
 
         public bool SendTargetReset(int slaveAddr)
         {
-            byte[] message = new byte[1024];
-            byte[] response = new byte[6];
+            byte[] message = new byte[CommonConstants.MAX_FIRMWARE_PACKET];
+            byte[] response = new byte[CommonConstants.ACK_LENGTH];
             int frwrPayload = 0;
             int frwrBytesAdded = 0;
             int frwrTransPktCount = 1;
@@ -681,9 +682,9 @@ namespace Battery_Insider
                     return false;
                 }
 
-                AddDataLinkHeader(5, 0, slaveAddr, ref message, ref frwrBytesAdded);
+                AddDataLinkHeader((byte)commandID.FirmwareUpdate, 0, slaveAddr, ref message, ref frwrBytesAdded);
                 // Payload type 6 requests a target reset.
-                AddTransportHeader(6, frwrPayload, frwrTransPktCount, frwrTransCurPktCount, ref message, ref frwrBytesAdded);
+                AddTransportHeader((byte)payloadFirmType.FirmCPUReset, frwrPayload, frwrTransPktCount, frwrTransCurPktCount, ref message, ref frwrBytesAdded);
                 AddCRC(ref message, ref frwrBytesAdded);
 
                 try
@@ -703,7 +704,7 @@ namespace Battery_Insider
                     return false;
                 }
 
-                if (CheckResponseCRC(response) && GetLinkInfoPrefix(response) == 0x4 && GetLinkSourceID(response) == (byte)slaveAddr)
+                if (CheckResponseCRC(response) && GetLinkInfoPrefix(response) == CommonConstants.ACK_LSB_NIBBLE && GetLinkSourceID(response) == (byte)slaveAddr)
                 {
                     zalvatiaStatus = "Write successful";
                     return true;
