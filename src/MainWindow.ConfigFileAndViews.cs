@@ -388,9 +388,9 @@ namespace Battery_Insider
             {
                 "Max Pack Temperature"
             });
-            foreach (object obj in ((IEnumerable)this.dgvRecords.Columns))
+            foreach (DataGridViewColumn column in this.dgvRecords.Columns)
             {
-                ((DataGridViewColumn)obj).SortMode = DataGridViewColumnSortMode.NotSortable;
+                column.SortMode = DataGridViewColumnSortMode.NotSortable;
             }
         }
 
@@ -403,14 +403,14 @@ namespace Battery_Insider
                 for (int i = 0; i < MAX_EVENTS_WINDOW; i++)
                 {
                     this.dgvEvents.Rows.Add();
-                    this.dgvEvents[0, i].Value = global::Battery_Insider.Properties.Resources.EMPTY;
-                    this.dgvEvents[1, i].Value = "";
-                    this.dgvEvents[2, i].Value = "";
-                    this.dgvEvents[3, i].Value = "";
+                    this.dgvEvents[(int)eventsColumn.PICTURE, i].Value = Properties.Resources.EMPTY;
+                    this.dgvEvents[(int)eventsColumn.TIMESTAMP, i].Value = "";
+                    this.dgvEvents[(int)eventsColumn.MESSAGE, i].Value = "";
+                    this.dgvEvents[(int)eventsColumn.EVENTCODE, i].Value = "";
                 }
-                foreach (object obj in ((IEnumerable)this.dgvEvents.Columns))
+                foreach (DataGridViewColumn column in this.dgvEvents.Columns)
                 {
-                    ((DataGridViewColumn)obj).SortMode = DataGridViewColumnSortMode.NotSortable;
+                    column.SortMode = DataGridViewColumnSortMode.NotSortable;
                 }
             }
             catch (Exception)
@@ -699,43 +699,43 @@ namespace Battery_Insider
             {
                 if (!blockRecordsLCV)
                 {
-                    this.dgvRecords[1, 0].Value = oldTimeRecord.ToString();
+                    this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.LAST_CLEARED].Value = oldTimeRecord.ToString();
                 }
                 num = records.maxDiscCurrent / 10f;
-                this.dgvRecords[1, 1].Value = num.ToString("0.0") + " A";
+                this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.MAX_DIS_CUR].Value = num.ToString("0.0") + " A";
                 num = records.maxCharCurrent / 10f;
-                this.dgvRecords[1, 2].Value = num.ToString("0.0") + " A";
+                this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.MAX_CH_CUR].Value = num.ToString("0.0") + " A";
                 // This divides integers before converting to float, so any fraction is dropped
                 // before the "mV" text is formatted.
                 num = records.maxCellVoltDif / 10;
-                this.dgvRecords[1, 3].Value = num.ToString("0") + " mV";
-                this.dgvRecords[1, 4].Value = records.underVoltProtCnt.ToString();
-                this.dgvRecords[1, 5].Value = records.overVoltProtCnt.ToString();
-                this.dgvRecords[1, 6].Value = records.disOverCurProtCnt.ToString();
-                this.dgvRecords[1, 7].Value = records.charOverCurProtCnt.ToString();
-                this.dgvRecords[1, 8].Value = records.overheatProtCnt.ToString();
-                this.dgvRecords[1, 9].Value = records.chargingCnt.ToString();
-                this.dgvRecords[1, 10].Value = records.fullChargeCnt.ToString();
-                this.dgvRecords[1, 11].Value = records.minPackTemp.ToString("0") + " °C";
-                this.dgvRecords[1, 12].Value = records.maxPackTemp.ToString("0") + " °C";
+                this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.MAX_CELL_V_DIF].Value = num.ToString("0") + " mV";
+                this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.UND_V_PR_CNT].Value = records.underVoltProtCnt.ToString();
+                this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.OV_V_PROT_CNT].Value = records.overVoltProtCnt.ToString();
+                this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.DIS_OV_C_PROT_CNT].Value = records.disOverCurProtCnt.ToString();
+                this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.CH_OV_C_PROT_CNT].Value = records.charOverCurProtCnt.ToString();
+                this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.OV_HEAT_PROT_CNT].Value = records.overheatProtCnt.ToString();
+                this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.CHAR_CNT].Value = records.chargingCnt.ToString();
+                this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.FULL_CH_CNT].Value = records.fullChargeCnt.ToString();
+                this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.MIN_PACK_TEMP].Value = records.minPackTemp.ToString("0") + " °C";
+                this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.MAX_PACK_TEMP].Value = records.maxPackTemp.ToString("0") + " °C";
             }
         }
 
         public void FillEmptyRecordsWindow()
         {
-            this.dgvRecords[1, 0].Value = " ";
-            this.dgvRecords[1, 1].Value = " ";
-            this.dgvRecords[1, 2].Value = " ";
-            this.dgvRecords[1, 3].Value = " ";
-            this.dgvRecords[1, 4].Value = " ";
-            this.dgvRecords[1, 5].Value = " ";
-            this.dgvRecords[1, 6].Value = " ";
-            this.dgvRecords[1, 7].Value = " ";
-            this.dgvRecords[1, 8].Value = " ";
-            this.dgvRecords[1, 9].Value = " ";
-            this.dgvRecords[1, 10].Value = " ";
-            this.dgvRecords[1, 11].Value = " ";
-            this.dgvRecords[1, 12].Value = " ";
+            this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.LAST_CLEARED].Value = " ";
+            this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.MAX_DIS_CUR].Value = " ";
+            this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.MAX_CH_CUR].Value = " ";
+            this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.MAX_CELL_V_DIF].Value = " ";
+            this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.UND_V_PR_CNT].Value = " ";
+            this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.OV_V_PROT_CNT].Value = " ";
+            this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.DIS_OV_C_PROT_CNT].Value = " ";
+            this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.CH_OV_C_PROT_CNT].Value = " ";
+            this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.OV_HEAT_PROT_CNT].Value = " ";
+            this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.CHAR_CNT].Value = " ";
+            this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.FULL_CH_CNT].Value = " ";
+            this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.MIN_PACK_TEMP].Value = " ";
+            this.dgvRecords[(int)recordColumn.VALUE, (int)recordRow.MAX_PACK_TEMP].Value = " ";
         }
 
         public void AddNewEvents(EventsTab events)
@@ -829,30 +829,30 @@ namespace Battery_Insider
                         // info icon.
                         if (eventCode[i] <= eventsRanges.fault.max && eventCode[i] > 0)
                         {
-                            this.dgvEvents[0, i].Value = global::Battery_Insider.Properties.Resources.errorIcon;
+                            this.dgvEvents[(int)eventsColumn.PICTURE, i].Value = Properties.Resources.errorIcon;
                         }
                         else if (eventCode[i] <= eventsRanges.warning.max && eventCode[i] >= eventsRanges.warning.min)
                         {
-                            this.dgvEvents[0, i].Value = global::Battery_Insider.Properties.Resources.warningIcon;
+                            this.dgvEvents[(int)eventsColumn.PICTURE, i].Value = Properties.Resources.warningIcon;
                         }
                         else if (eventCode[i] <= eventsRanges.information.max && eventCode[i] >= eventsRanges.information.min)
                         {
-                            this.dgvEvents[0, i].Value = global::Battery_Insider.Properties.Resources.infoIcon;
+                            this.dgvEvents[(int)eventsColumn.PICTURE, i].Value = Properties.Resources.infoIcon;
                         }
                         else
                         {
-                            this.dgvEvents[0, i].Value = global::Battery_Insider.Properties.Resources.infoIcon;
+                            this.dgvEvents[(int)eventsColumn.PICTURE, i].Value = Properties.Resources.infoIcon;
                         }
-                        this.dgvEvents[1, i].Value = oldTimes[i].ToString();
-                        this.dgvEvents[2, i].Value = GetEventMessage(eventMessage, eventCode[i]);
-                        this.dgvEvents[3, i].Value = "0x" + eventCode[i].ToString("X2");
+                        this.dgvEvents[(int)eventsColumn.TIMESTAMP, i].Value = oldTimes[i].ToString();
+                        this.dgvEvents[(int)eventsColumn.MESSAGE, i].Value = GetEventMessage(eventMessage, eventCode[i]);
+                        this.dgvEvents[(int)eventsColumn.EVENTCODE, i].Value = "0x" + eventCode[i].ToString("X2");
                     }
                     else
                     {
-                        this.dgvEvents[0, i].Value = global::Battery_Insider.Properties.Resources.EMPTY;
-                        this.dgvEvents[1, i].Value = " ";
-                        this.dgvEvents[2, i].Value = " ";
-                        this.dgvEvents[3, i].Value = " ";
+                        this.dgvEvents[(int)eventsColumn.PICTURE, i].Value = Properties.Resources.EMPTY;
+                        this.dgvEvents[(int)eventsColumn.TIMESTAMP, i].Value = " ";
+                        this.dgvEvents[(int)eventsColumn.MESSAGE, i].Value = " ";
+                        this.dgvEvents[(int)eventsColumn.EVENTCODE, i].Value = " ";
                     }
                 }
             }
@@ -919,30 +919,30 @@ namespace Battery_Insider
                         logTimeSeconds[i] = (int)difference[i].TotalSeconds;
                         if (eventCode[i] <= eventsRanges.fault.max && eventCode[i] > 0)
                         {
-                            this.dgvEvents[0, i].Value = global::Battery_Insider.Properties.Resources.errorIcon;
+                            this.dgvEvents[(int)eventsColumn.PICTURE, i].Value = Properties.Resources.errorIcon;
                         }
                         else if (eventCode[i] <= eventsRanges.warning.max && eventCode[i] >= eventsRanges.warning.min)
                         {
-                            this.dgvEvents[0, i].Value = global::Battery_Insider.Properties.Resources.warningIcon;
+                            this.dgvEvents[(int)eventsColumn.PICTURE, i].Value = Properties.Resources.warningIcon;
                         }
                         else if (eventCode[i] <= eventsRanges.information.max && eventCode[i] >= eventsRanges.information.min)
                         {
-                            this.dgvEvents[0, i].Value = global::Battery_Insider.Properties.Resources.infoIcon;
+                            this.dgvEvents[(int)eventsColumn.PICTURE, i].Value = Properties.Resources.infoIcon;
                         }
                         else
                         {
-                            this.dgvEvents[0, i].Value = global::Battery_Insider.Properties.Resources.infoIcon;
+                            this.dgvEvents[(int)eventsColumn.PICTURE, i].Value = Properties.Resources.infoIcon;
                         }
-                        this.dgvEvents[1, i].Value = logTime[i].ToString();
-                        this.dgvEvents[2, i].Value = GetEventMessage(eventMessage, eventCode[i]);
-                        this.dgvEvents[3, i].Value = "0x" + eventCode[i].ToString("X2");
+                        this.dgvEvents[(int)eventsColumn.TIMESTAMP, i].Value = logTime[i].ToString();
+                        this.dgvEvents[(int)eventsColumn.MESSAGE, i].Value = GetEventMessage(eventMessage, eventCode[i]);
+                        this.dgvEvents[(int)eventsColumn.EVENTCODE, i].Value = "0x" + eventCode[i].ToString("X2");
                     }
                     else
                     {
-                        this.dgvEvents[0, i].Value = global::Battery_Insider.Properties.Resources.EMPTY;
-                        this.dgvEvents[1, i].Value = " ";
-                        this.dgvEvents[2, i].Value = " ";
-                        this.dgvEvents[3, i].Value = " ";
+                        this.dgvEvents[(int)eventsColumn.PICTURE, i].Value = Properties.Resources.EMPTY;
+                        this.dgvEvents[(int)eventsColumn.TIMESTAMP, i].Value = " ";
+                        this.dgvEvents[(int)eventsColumn.MESSAGE, i].Value = " ";
+                        this.dgvEvents[(int)eventsColumn.EVENTCODE, i].Value = " ";
                     }
                 }
             }
