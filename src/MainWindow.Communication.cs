@@ -429,7 +429,7 @@ namespace Battery_Insider
                                                     // If a cell already reads above the fully charged
                                                     // voltage, the top of the range follows that cell
                                                     // instead, so it stays visible.
-                                                    if ((double)liveDataWindow.maxCellVolt > (double)settingsWindow.fullyChVolt)
+                                                    if (liveDataWindow.maxCellVolt > settingsWindow.fullyChVolt)
                                                     {
                                                         tempMax = liveDataWindow.maxCellVolt / 1000.0 + 0.2;
                                                     }

@@ -250,7 +250,7 @@ namespace Battery_Insider
             {
                 Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog()
                 {
-                    FileName = "BMS_Configuration" + bmsTypes[(int)IDTab.bmsType] + lblHardwareVersion.Text.ToString().Replace('.', '_'),
+                    FileName = "BMS_Configuration" + bmsTypes[(int)IDTab.bmsType] + lblHardwareVersion.Text.Replace('.', '_'),
                     DefaultExt = ".ecf",
                     Filter = "Configuration Files|*.ecf"
                 };
@@ -542,9 +542,9 @@ namespace Battery_Insider
 
             // Cell counts outside 4..16 are treated as 16, so the chart and buffer never go beyond
             // their 16 slots.
-            if ((int)liveData.numberOfCells > 16 || (int)liveData.numberOfCells < 4)
+            if (liveData.numberOfCells > MAX_CELL_NUM || liveData.numberOfCells < MIN_CELL_NUM)
             {
-                cellCnt = 16;
+                cellCnt = MAX_CELL_NUM;
             }
             else
             {
@@ -553,7 +553,7 @@ namespace Battery_Insider
 
             if (cellCnt != oldCellCount)
             {
-                if (cellCnt >= 4)
+                if (cellCnt >= MIN_CELL_NUM)
                 {
                     Thread.Sleep(20);
                 }
@@ -1019,7 +1019,7 @@ namespace Battery_Insider
             double minValue = 0;
             double maxValue = 0;
             
-            if (GetAlowedMinMax(this.txtDisplayPulsesPerUnit.Name.ToString(), ref minValue, ref maxValue))
+            if (GetAlowedMinMax(this.txtDisplayPulsesPerUnit.Name, ref minValue, ref maxValue))
             {
                 string toolTip = "Min. Value: " + minValue.ToString("0.00", toolTipCulture) + " | Max. Value: " + maxValue.ToString("0.00", toolTipCulture);
                 this.txtDisplayPulsesPerUnit.ToolTip = toolTip;

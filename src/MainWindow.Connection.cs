@@ -165,8 +165,8 @@ namespace Battery_Insider
                            // the lookup throws.
                            if (quantity == 0)
                            {
-                              int bitPositionStart = zeroSettingsFields[(comp as ComboBox).Name.ToString()].bitStartPosition;
-                              int bitsCount = zeroSettingsFields[(comp as ComboBox).Name.ToString()].numberOfBits;
+                              int bitPositionStart = zeroSettingsFields[(comp as ComboBox).Name].bitStartPosition;
+                              int bitsCount = zeroSettingsFields[(comp as ComboBox).Name].numberOfBits;
                               int selectedValue = (comp as ComboBox).SelectedIndex;
                               // (0x2 << (n-1)) - 1 equals 2^n - 1. For example, 3 bits gives (2 <<
                               // 2) - 1 = 7, and 1 bit gives 1.

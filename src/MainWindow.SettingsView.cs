@@ -874,7 +874,7 @@ namespace Battery_Insider
 
             foreach (Control c in textBoxList)
             {
-                if (GetAlowedMinMax(c.Name.ToString(), ref minValue, ref maxValue))
+                if (GetAlowedMinMax(c.Name, ref minValue, ref maxValue))
                 {
                     string textToolTip;
                     // For auto recovery, a minimum of 0 means off, so the tooltip says so.

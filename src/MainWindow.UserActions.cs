@@ -36,10 +36,10 @@ namespace Battery_Insider
             // Header and device details are refreshed on every click, so a new log picks up the
             // versions currently shown.
             dataLog.isNewLog = true;
-            dataLog.firmwareVersion = lblFirmwareVersion.Text.ToString();
-            dataLog.hardwareVersion = lblHardwareVersion.Text.ToString();
-            dataLog.hardwareSerial = lblProductNumber.Text.ToString();
-            dataLog.scadaVersion = lblScadaVersionClone.Text.ToString();
+            dataLog.firmwareVersion = lblFirmwareVersion.Text;
+            dataLog.hardwareVersion = lblHardwareVersion.Text;
+            dataLog.hardwareSerial = lblProductNumber.Text;
+            dataLog.scadaVersion = lblScadaVersionClone.Text;
             dataLog.grdAllCheckBoxes = gridLogParameters;
             // The header is built from the checked parameters before the controls are locked, so
             // it matches the columns that will be logged.
@@ -49,7 +49,7 @@ namespace Battery_Insider
 
             // Logging starts only with the interface open and settings read at least once, because
             // the logged values come from that live connection.
-            if ((activeBtn.Text.ToString() == "Start Logging") && bmsInterface.isOpen && firstSettingsRead)
+            if ((activeBtn.Text == "Start Logging") && bmsInterface.isOpen && firstSettingsRead)
             {
                 txtLogStatus.Background = Brushes.DarkGreen;
                 activeBtn.Text = "Stop Logging";
@@ -78,11 +78,11 @@ namespace Battery_Insider
                     item.IsEnabled = false;
                 }
             }
-            else if ((activeBtn.Text.ToString() == "Start Logging") && (!bmsInterface.isOpen || !firstSettingsRead))
+            else if ((activeBtn.Text == "Start Logging") && (!bmsInterface.isOpen || !firstSettingsRead))
             {
                 MessageBox.Show("Communication must be valid for data logging!", "Warning...");
             }
-            else if ((activeBtn.Text.ToString() == "Stop Logging") || !bmsInterface.isOpen || !firstSettingsRead)
+            else if ((activeBtn.Text == "Stop Logging") || !bmsInterface.isOpen || !firstSettingsRead)
             {
                 txtLogStatus.Background = Brushes.White;
                 activeBtn.Text = "Start Logging";
@@ -212,7 +212,7 @@ namespace Battery_Insider
 
                     dataLog.SetDataLogFileName(fileName);
 
-                    txBoxDataLogFilename.Text = "Data Log File Name: " + fileName.ToString();
+                    txBoxDataLogFilename.Text = "Data Log File Name: " + fileName;
                 }
                 catch (Exception ex)
                 {
@@ -328,7 +328,7 @@ namespace Battery_Insider
 
                     // GetAlowedMinMax returns false when no range is known (logged as units not
                     // selected), so the value is neither checked nor queued.
-                    if (GetAlowedMinMax(settingTextBox.Name.ToString(), ref minValue, ref maxValue))
+                    if (GetAlowedMinMax(settingTextBox.Name, ref minValue, ref maxValue))
                     {
                         if ((newTextBoxValue < minValue) || (newTextBoxValue > maxValue))
                         {

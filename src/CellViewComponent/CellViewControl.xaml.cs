@@ -195,7 +195,7 @@ namespace CellViewComponent
                         cellVoltageTexts[i].Text = voltage.ToString("N3");
                         // Subtracting half the annotation width centres the label on the bar at x
                         // = i + 1.
-                        chartBatVoltage.Annotations[i].X = (double)(((double)(i + 1) - (chartBatVoltage.Annotations[i].Width) / 2));
+                        chartBatVoltage.Annotations[i].X = (i + 1) - chartBatVoltage.Annotations[i].Width / 2;
                     }
                     else  /* no balancing for this cell */
                     {
@@ -209,7 +209,7 @@ namespace CellViewComponent
                         chartBatVoltage.Annotations[i].AnchorDataPoint = chartBatVoltage.Series["voltagesNoBal"].Points[i];
 
                         cellVoltageTexts[i].Text = voltage.ToString("N3");
-                        chartBatVoltage.Annotations[i].X = (double)(((double)(i + 1) - (chartBatVoltage.Annotations[i].Width) / 2));
+                        chartBatVoltage.Annotations[i].X = (i + 1) - chartBatVoltage.Annotations[i].Width / 2;
                     }
                 }
                 // After the loop i equals cellCount, so with the 0.5 minimum each bar sits centred
@@ -319,11 +319,11 @@ namespace CellViewComponent
                             // The label is kept no higher than the top limit and no lower than 20
                             // px above the axis bottom. Example: top limit at pixel 40 and bar top
                             // at pixel 45 gives 25, which is raised to 40.
-                            if (voltagePixelPosition < ((double)(maxPixelPosition)))
-                                voltagePixelPosition = ((double)(maxPixelPosition));
+                            if (voltagePixelPosition < maxPixelPosition)
+                                voltagePixelPosition = maxPixelPosition;
                             else
-                            if (voltagePixelPosition > ((double)(minPixelPosition) - 20))
-                                voltagePixelPosition = ((double)(minPixelPosition) - 20);
+                            if (voltagePixelPosition > (minPixelPosition - 20))
+                                voltagePixelPosition = (minPixelPosition - 20);
 
                             // The clamped pixel position is turned back into an axis value before
                             // it is assigned to the annotation.
