@@ -817,7 +817,7 @@ namespace Battery_Insider
 
                                 if (size != 0)
                                 {
-                                    modbusDriver.SendFc11_13(1, 13, (byte)size, txBuffer, ref writeStatus);
+                                    modbusDriver.SendFc11_13(CommonConstants.MODBUS_SLAVE_ADDR, 13, (byte)size, txBuffer, ref writeStatus);
                                     Thread.Sleep(20);
                                 }
 

@@ -593,7 +593,7 @@ namespace Battery_Insider
                                     errorHandler = true;
                                     break;
                                 }
-                                if (modbusDriver.SendFcRestart(1, 1, 5) == false)
+                                if (modbusDriver.SendFcRestart(CommonZALVATIAStuff.CommonConstants.MODBUS_SLAVE_ADDR, 1, 5) == false)
                                 {
                                     Dispatcher.BeginInvoke(new Action(() =>
                                     {
