@@ -1069,7 +1069,7 @@ namespace Battery_Insider
             settingsWindow.SetMinMaxInvalid();
             IDTab.deviceKnown = false;
         }
-        #region USINGLESS_MATH_FUNCTIONS
+        #region MATH_FUNCTIONS
 
         private double RoundToHundredth(double value)
         {
@@ -1122,8 +1122,7 @@ namespace Battery_Insider
 
         private double RoundToThousadth(double value)
         {
-            var residual = Math.Round(value, 3);
-            return residual;
+            return Math.Round(value, 3);
         }
 
         private void GetAllTextboxes(Control control, List<TextBox> list)
