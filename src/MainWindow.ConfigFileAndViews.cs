@@ -121,11 +121,11 @@ namespace Battery_Insider
                                 // SingleOrDefault throws if two items share the key. A missing key
                                 // gives the default pair, which is not in Items and is therefore
                                 // skipped.
-                                KeyValuePair<string, CommonZALVATIAStuff.ZalvatiaComboBoxItem> item2 = items.Where(p => p.Key == itemKey).SingleOrDefault();
+                                KeyValuePair<string, CommonZALVATIAStuff.ZalvatiaComboBoxItem> loadedItem = items.Where(p => p.Key == itemKey).SingleOrDefault();
                                 
-                                if (((ComboBox)data).Items.Contains(item2))
+                                if (((ComboBox)data).Items.Contains(loadedItem))
                                 {
-                                    ((ComboBox)data).SelectedItem = item2;
+                                    ((ComboBox)data).SelectedItem = loadedItem;
                                     UpdateCombobox(comboBoxState_e.ValueSetByFileLoad, ((ComboBox)data));
                                 }
                             }
